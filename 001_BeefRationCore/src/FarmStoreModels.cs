@@ -48,13 +48,13 @@ public sealed class FormulaRecord
     public string Name { get; set; } = "";
     public AgeClass AgeClass { get; set; } = AgeClass.Yearling;
     public string Breed { get; set; } = "西门塔尔";
-    public CattleSex Sex { get; set; } = CattleSex.Male;
+    public CattleSex Sex { get; set; } = CattleSex.Steer;
     public double StartWeight { get; set; } = 350;
     public double EndWeight { get; set; } = 400;
     public double MatureWeight { get; set; } = 1000;
     public double DailyGain { get; set; } = 1.45;
     public double Bcs { get; set; } = 6;
-    public Marbling Marbling { get; set; } = Marbling.None;
+    public Marbling Marbling { get; set; } = Marbling.Ebf22;
     public double PreviousTemp { get; set; } = 20;
     public double CurrentTemp { get; set; } = 20;
     public double Humidity { get; set; } = 50;

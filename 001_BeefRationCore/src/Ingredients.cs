@@ -279,7 +279,7 @@ public sealed class IngredientProfile
         // Reached only after the protein and mixed-feed rules, so names matching those never get
         // the corn grain limit.
         if (IsCornGrain()) return 5;
-        if (Catalogs.Family(Category) == FeedCategory.Forage || Name.Contains('秸', StringComparison.Ordinal) ||
+        if (Catalogs.Family(Category) == FeedCategory.Roughage || Name.Contains('秸', StringComparison.Ordinal) ||
             Name.Contains("干草", StringComparison.Ordinal) || Name.Contains("稻草", StringComparison.Ordinal)) return 3;
         // These checks come after the forage and corn rules, so they apply only to names and
         // categories those did not catch.

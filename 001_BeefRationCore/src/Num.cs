@@ -28,6 +28,12 @@ public static class Num
         return value < 10 ? N(value, 1) : N(value, 0);
     }
 
+    /// <summary>
+    /// Prints as many decimals as the value needs: 40 gives "40", 2.35 gives "2.35".
+    /// </summary>
+    public static string N(double value) =>
+        double.IsNaN(value) || double.IsInfinity(value) ? "—" : value.ToString("0.##########", CultureInfo.InvariantCulture);
+
     public static string N(double? value, int digits) => value is { } v ? N(v, digits) : "—";
 
     public static string Money(double value) => N(value, 2);

@@ -221,7 +221,7 @@ public static class NutritionEngine
         // Adds 0.0007 Mcal per degree that the previous temperature sits below 20 °C. Above 20 °C
         // the term is negative and lowers maintenance.
         var coldMaintenanceTerm = 0.0007 * (20.0 - animal.PreviousTemp);
-        var sexMaintenance = animal.Sex == CattleSex.Castrate ? 1.15 : 1.0;
+        var sexMaintenance = animal.Sex == CattleSex.Bull ? 1.15 : 1.0;
         // Example: SBW 400 gives 400^0.75 = 89.4, so maintenance is 6.89 Mcal when all factors are
         // 1.
         var maintenanceBase = Math.Pow(sbw, 0.75) * (0.077 * breed.Maintenance * maintenanceBcsFactor * sexMaintenance + coldMaintenanceTerm);
@@ -427,8 +427,8 @@ public static class NutritionEngine
             NutrientKind.AtLeast, true, 5, 2, reqCur.ForageNdfMin, null, true));
         rows.Add(Row("pendf", "物理有效NDF(%干基)", reqCur.PeNdfMin, d1.PeNdfPct, d2.PeNdfPct,
             NutrientKind.AtLeast, true, 5, 2, reqCur.PeNdfMin, null, true));
-        rows.Add(Row("ph", "瘤胃pH", animal.AgeClass == AgeClass.Growing ? 6.1 : 5.8, d1.Ph, d2.Ph,
-            NutrientKind.AtLeast, true, 1, 2, animal.AgeClass == AgeClass.Growing ? 6.1 : 5.8, 7.0, true));
+        rows.Add(Row("ph", "瘤胃pH", animal.AgeClass == AgeClass.Calf ? 6.1 : 5.8, d1.Ph, d2.Ph,
+            NutrientKind.AtLeast, true, 1, 2, animal.AgeClass == AgeClass.Calf ? 6.1 : 5.8, 7.0, true));
 
         rows.Add(Row("tdn_pct", "总消化养分TDN(%干基)", reqCur.TdnPercentTarget, d1.TdnPct, d2.TdnPct,
             NutrientKind.AtLeast, true, 6, 2, Math.Max(45, reqCur.TdnPercentTarget - 2), null, true));
@@ -592,7 +592,7 @@ public static class NutritionEngine
     /// </summary>
     private static (double Cp, double Forage, double NdfMax, double Concentrate, double PeNdfMin, double Starch, double FatMax, double RdpMin) AgeTargets(AgeClass age) => age switch
     {
-        AgeClass.Growing => (14.5, 35, 25, 48, 16, 32, 5.0, 8.5),
+        AgeClass.Calf => (14.5, 35, 25, 48, 16, 32, 5.0, 8.5),
         _ => (12.5, 22, 22, 40, 12, 40, 6.5, 7.8),
     };
 
