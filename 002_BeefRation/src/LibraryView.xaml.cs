@@ -294,7 +294,7 @@ public partial class LibraryView : UserControl, IScreen
     {
         // A new record belongs to the current user and gets its code from the database before the
         // dialog opens. The list reloads only when the dialog returns true.
-        var fresh = new IngredientRecord { UserId = _session.User.Id, Profile = new IngredientProfile { Name = "新原料", Code = _session.Database.NextIngredientCode(_session.User.Id), Category = FeedCategory.MixedFeed, DmPercent = 88, Tdn = 70, RdpOfCp = 60, Pef = 0.3 } };
+        var fresh = new IngredientRecord { UserId = _session.User.Id, Profile = new IngredientProfile { Name = "新原料", Code = _session.Database.NextIngredientCode(_session.User.Id), Category = FeedCategory.Energy, DmPercent = 88, Tdn = 70, RdpOfCp = 60, Pef = 0.3 } };
         if (new IngredientWindow(_session, fresh) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Load();
     }
     private void Grid_SelectionChanged(object sender, SelectionChangedEventArgs e) => EditButton.IsEnabled = Selected()?.CanEdit ?? false;

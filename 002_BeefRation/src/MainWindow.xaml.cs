@@ -421,7 +421,7 @@ public partial class MainWindow : Window
             return;
         }
         long id = 0;
-        if (!Ui.Guard(() => id = _session.Database.CreateFarm(_session.User.Id, name)))
+        if (!Ui.Guard(() => id = _session.Database.CreateFarm(_session.User.Id, name, "")))
         {
             return;
         }

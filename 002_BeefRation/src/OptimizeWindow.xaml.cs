@@ -193,6 +193,12 @@ public partial class OptimizeWindow : Window
         try { DragMove(); } catch (InvalidOperationException) { }
     }
 
+    private static T? FindAncestor<T>(DependencyObject? node) where T : DependencyObject
+    {
+        while (node != null && node is not T) node = node is Visual ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node);
+        return node as T;
+    }
+
     private void LimitBox_Focus(object sender, MouseButtonEventArgs e)
     {
         // On the first click into an unfocused box, everything is selected. Marking the event
@@ -231,7 +237,7 @@ public partial class OptimizeWindow : Window
         (MessageText.Text, MessageText.Foreground) = ("正在计算…", MutedInk);
         // Mode and animal are read on the UI thread. Only these values and the TryRead lists go
         // into the background task.
-        var mode = EvolutionRadio.IsChecked == true ? OptimizeMode.Evolution : OptimizeMode.Linear;
+        var mode = EvolutionRadio.IsChecked == true ? OptimizeMode.Evolutionary : OptimizeMode.Linear;
         var animal = _animal;
 
         OptimizeResult result;

@@ -299,8 +299,8 @@ public partial class PremixView : UserControl, IScreen
         }).ToList();
         var owner = Window.GetWindow(this);
         if (owner == null) return MixSave.Result.Cancelled;
-        var result = MixSave.Persist(_session, owner, feed, lines, batch, allowPrompt: allowPrompt,
-            quantityNoun: "精补料", targetNoun: feed.Name);
+        var result = MixSave.Persist(_session, owner, feed, lines, batch, null, allowPrompt: allowPrompt,
+            kind: "精补料", reservedName: feed.Name);
         // The baseline moves only when data was actually written. Cancelled or deferred saves keep
         // the old baseline.
         if (result is MixSave.Result.Saved or MixSave.Result.Created) { _dirtyShared = false; RememberBaseline(); }
