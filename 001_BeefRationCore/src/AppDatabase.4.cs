@@ -123,11 +123,11 @@ public sealed partial class AppDatabase : IDisposable
     }
 
     /// <summary>The demo farm shipped beside the program as demo.beefbak; a missing file is skipped.</summary>
-    public void SeedDemoFarm(long userId, string? path) =>
+    private void SeedDemoFarm(long userId, string? path) =>
         ImportMissingDemoFarm(userId, path ?? Path.Combine(AppContext.BaseDirectory, "demo.beefbak"));
 
     /// <summary>The ingredient table shipped beside the program as ingredients.csv; a missing file is skipped.</summary>
-    public void SeedInstalledIngredients(long userId, string? path)
+    private void SeedInstalledIngredients(long userId, string? path)
     {
         path ??= Path.Combine(AppContext.BaseDirectory, "ingredients.csv");
         if (File.Exists(path)) ImportIngredients(userId, File.ReadAllText(path));
