@@ -49,18 +49,7 @@ public partial class AnimalView : UserControl, IScreen
         var view = new AnimalView(session);
         view.Fill(start);
         AnimalInput? result = null;
-        var ok = new Button { Content = "确定", IsDefault = true, MinWidth = 72, Margin = new Thickness(0, 0, 8, 0) };
-        var cancel = new Button { Content = "取消", IsCancel = true, MinWidth = 72 };
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(8), Children = { ok, cancel } };
-        DockPanel.SetDock(buttons, Dock.Bottom);
-        var window = new Window
-        {
-            Title = "动物参数", Owner = owner, Content = new DockPanel { Children = { buttons, view } },
-            SizeToContent = SizeToContent.WidthAndHeight, ResizeMode = ResizeMode.NoResize, FontSize = AppFont.Current,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false
-        };
-        ok.Click += (_, _) => { result = view.Read(); if (result != null) window.DialogResult = true; };
-        var accepted = window.ShowDialog() == true;
+        var accepted = Ui.Dialog(owner, "动物参数", view, () => (result = view.Read()) != null).ShowDialog() == true;
         animal = result ?? start;
         return accepted;
     }
