@@ -254,16 +254,20 @@ SELECT last_insert_rowid();
     public void DeleteFarm(long userId, long farmId)
     {
         using var connection = Open();
+        using var tx = connection.BeginTransaction();
         using var cmd = connection.CreateCommand();
-        // Both statements filter by user_id. Farm ingredients go first, then the farm itself. A
-        // farm of another user deletes nothing, silently.
+        cmd.Transaction = tx;
+        // Both statements filter by user_id. The farm goes first, so its formulas and their lines,
+        // which point at farm ingredients, cascade away before those ingredients are deleted. One
+        // transaction: a failure leaves the farm whole. A farm of another user deletes nothing.
         cmd.CommandText = """
-DELETE FROM ingredients WHERE user_id = $u AND farm_id = $id;
-DELETE FROM farms WHERE id = $id AND user_id = $u
+DELETE FROM farms WHERE id = $id AND user_id = $u;
+DELETE FROM ingredients WHERE user_id = $u AND farm_id = $id
 """;
         cmd.Parameters.AddWithValue("$id", farmId);
         cmd.Parameters.AddWithValue("$u", userId);
         cmd.ExecuteNonQuery();
+        tx.Commit();
     }
 
     public IReadOnlyList<FormulaRecord> GetFormulas(long farmId)

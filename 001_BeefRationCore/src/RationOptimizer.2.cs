@@ -408,14 +408,14 @@ public static class RationOptimizer
             }
         }
         foreach (var limit in limits) Append(limit);
-        // One upper-bound row per ingredient caps y_i at ub − lb. The lower bound needs no row
-        // because it is already folded into the shift.
+        // One upper-bound row per ingredient: x_i ≤ ub, which the shift below turns into
+        // y_i ≤ ub − lb. The lower bound needs no row because it is already folded into the shift.
         for (var i = 0; i < n; i++)
         {
             var row = new double[n];
             row[i] = 1;
             rows.Add(row);
-            rhs.Add(ub[i] - lb[i]);
+            rhs.Add(ub[i]);
             sense.Add(-1);
         }
 

@@ -32,6 +32,17 @@ public sealed class OptimizerTests
         Assert.Equal([1.75, 2], result.Opportunity.Select(v => Math.Round(v, 6)));
     }
 
+    [Fact]
+    public void LinearKeepsAFeedWhoseMinimumIsOverHalfItsMaximum()
+    {
+        var result = RationOptimizer.Solve(new AnimalInput(), Feeds(mealMin: 3, mealMax: 5), [Dmi(8), Cp(16)], OptimizeMode.Linear);
+
+        // Meal at its minimum of 3 kg already gives CP 19%, so hay fills the other 7 kg.
+        Assert.True(result.Success);
+        Assert.Equal([7, 3], result.AsFedKg.Select(v => Math.Round(v, 6)));
+        Assert.Equal(16, result.Cost, 6);
+    }
+
     [Theory]
     [InlineData(1, true, "下列约束在现有原料下无法同时满足，本次没有强制：粗蛋白。")]
     [InlineData(10, false, "线性规划没有得到配方。请下调采食量的下限，下调粗蛋白的下限。")]

@@ -53,6 +53,22 @@ public sealed class StoreTests : IDisposable
     }
 
     [Fact]
+    public void FarmIsDeletedWithFormulasThatUseItsOwnIngredients()
+    {
+        var user = _db.Register("13800000008", "secret1");
+        var farm = _db.CreateFarm(user.Id, "三场", "");
+        var formulaId = _db.CreateFormula(farm, "育肥");
+        var own = _db.SaveIngredient(user.Id, new IngredientRecord { Scope = IngredientScope.Farm, FarmId = farm, Profile = new IngredientProfile { Name = "场内青贮" } });
+        _db.ReplaceLines(formulaId, [new FormulaLineRecord { IngredientId = own, AsFedKg = 10 }]);
+
+        _db.DeleteFarm(user.Id, farm);
+
+        Assert.Empty(_db.GetFarms(user.Id));
+        Assert.Null(_db.GetFormula(formulaId));
+        Assert.DoesNotContain(_db.GetIngredients(user.Id), i => i.Id == own);
+    }
+
+    [Fact]
     public void BaseLibraryIsSeededAndSyncedByItemNumber()
     {
         var user = _db.Register("13800000003", "secret1");
