@@ -52,8 +52,8 @@ public partial class AddIngredientWindow : Window
 
     private void Ok_Click(object sender, RoutedEventArgs e)
     {
-        // Rows highlighted in the grid count as picked too.
-        var picked = _rows.Where(r => r.Picked || Grid.SelectedItems.Contains(r)).ToList();
+        // Only ticked rows: clicking a row's check box also highlights it, so highlight says nothing.
+        var picked = _rows.Where(r => r.Picked).ToList();
         PickedIngredients = picked.Where(r => r.Ingredient != null).Select(r => r.Ingredient!).ToList();
         PickedMixedFeeds = picked.Where(r => r.MixedFeed != null).Select(r => r.MixedFeed!).ToList();
         DialogResult = true;

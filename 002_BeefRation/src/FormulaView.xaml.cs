@@ -324,7 +324,10 @@ public partial class FormulaView : UserControl, IScreen
             // The mix takes the place of the first ticked line.
             int at = _lines.IndexOf(ticked[0]);
             _lines.RemoveAll(ticked.Contains);
-            _lines.Insert(at, NewLine(null, mix.Id, MixProfile(mix), f.StartWeight, kg));
+            // It carries the ticked lines' summed bounds, so the kg moved into it stay inside them.
+            var line = NewLine(null, mix.Id, MixProfile(mix), f.StartWeight, kg);
+            (line.MinKg, line.MaxKg) = (ticked.Sum(l => l.MinKg), ticked.Sum(l => l.MaxKg));
+            _lines.Insert(at, line);
             db.ReplaceLines(f.Id, _lines);
         });
         Load();
@@ -369,11 +372,11 @@ public partial class FormulaView : UserControl, IScreen
 
         var saved = new Dictionary<string, NutrientBoundRecord>();
         foreach (var bound in _session.Database.GetBounds(f.Id)) saved[bound.Key] = bound;
-        var table = RationConstraints.Match(f.StartWeight, f.DailyGain);
+        // A bound saved by an adopted optimization wins; else the evaluated row's need, which for
+        // the forage, fibre and starch keys already comes from RationConstraints.
         var limits = baseline.Select(row =>
         {
-            var (min, max) = table.AppliesTo(row.Key) ? table.Bound(row.Key)
-                : saved.TryGetValue(row.Key, out var b) ? (b.Min, b.Max) : (row.NeedMin, row.NeedMax);
+            var (min, max) = saved.TryGetValue(row.Key, out var b) ? (b.Min, b.Max) : (row.NeedMin, row.NeedMax);
             return new NutrientLimit { Key = row.Key, Name = row.Name, Min = min, Max = max, RelaxOrder = row.RelaxOrder };
         }).ToList();
 

@@ -43,6 +43,9 @@ public partial class MainWindow : Window
         Loaded += async (_, _) => await CheckLicenseAsync();
         _licenseTimer.Start();
         Closed += (_, _) => _licenseTimer.Stop();
+        // Closing by the title-bar button or Alt+F4 saves the open page first, as Exit does; a page
+        // that refuses keeps the window open. The licence lock has already flushed.
+        Closing += (_, e) => e.Cancel = !_licenseLocked && !FlushCurrent();
         // Every change to the session's farms or formulas repopulates both boxes and refreshes the
         // open page.
         _session.Changed += FillSelectors;
@@ -415,6 +418,10 @@ public partial class MainWindow : Window
 
     private void NewFarm_Click(object sender, RoutedEventArgs e)
     {
+        if (!FlushCurrent())
+        {
+            return;
+        }
         var name = Ui.Ask(this, "新建农场", "农场名称");
         if (name == null)
         {
@@ -435,6 +442,10 @@ public partial class MainWindow : Window
         if (_session.Farm == null)
         {
             System.Windows.MessageBox.Show("请先新建农场。", "肉牛日粮配方");
+            return;
+        }
+        if (!FlushCurrent())
+        {
             return;
         }
         var farm = _session.Farm;
@@ -471,6 +482,10 @@ public partial class MainWindow : Window
         if (_session.Farm == null)
         {
             System.Windows.MessageBox.Show("请先新建农场。", "肉牛日粮配方");
+            return;
+        }
+        if (!FlushCurrent())
+        {
             return;
         }
         var name = Ui.Ask(this, "新建配方", "配方名称");
@@ -546,6 +561,10 @@ public partial class MainWindow : Window
     private void RenameFormula_Click(object sender, RoutedEventArgs e)
     {
         if (_session.Formula == null)
+        {
+            return;
+        }
+        if (!FlushCurrent())
         {
             return;
         }
