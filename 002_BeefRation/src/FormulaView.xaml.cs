@@ -350,15 +350,9 @@ public partial class FormulaView : UserControl, IScreen
         var items = used.Select(line =>
         {
             var (profile, mix) = Resolve(line);
-            List<(IngredientProfile, double)>? parts = null;
-            if (mix != null)
-            {
-                // Per kg of mix, the same shares DietBuilder.Expand gives each component.
-                var mixLines = MixLines(mix.Id);
-                double sum = mixLines.Sum(m => Math.Max(0, m.Percent));
-                parts = mixLines.Where(m => sum > 0 && _ingredients.ContainsKey(m.IngredientId))
-                    .Select(m => (_ingredients[m.IngredientId].Profile, Math.Max(0, m.Percent) / sum)).ToList();
-            }
+            // Per kg of mix, the components as DietBuilder.Expand splits one kg of it.
+            var parts = mix == null ? null : Expand([new FormulaLineRecord { MixedFeedId = mix.Id, AsFedKg = 1 }])
+                .Select(a => (a.Profile, a.AsFedKg)).ToList();
             return new OptimizeIngredient
             {
                 Key = mix != null ? "mix:" + mix.Id : "ingredient:" + line.IngredientId,
