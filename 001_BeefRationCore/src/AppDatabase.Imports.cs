@@ -13,10 +13,14 @@ public sealed partial class AppDatabase
 		var scope = ReadImportScope(row, out bool explicitScope);
 		var itemNo = ReadImportNumber(row);
 		// With a number, the row matches by number only; without one, it matches an existing item
-		// by name, ignoring case.
+		// by name, ignoring case, on the row's side of farm ownership and in the farm it names, so
+		// a same-named item elsewhere is neither moved nor taken for a clash.
+		var farmCell = row.Cell("农场");
 		var current = itemNo is long no
 			? existing.FirstOrDefault(i => i.ItemNo == no)
-			: existing.FirstOrDefault(i => i.Profile.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+			: existing.FirstOrDefault(i => i.Profile.Name.Equals(name, StringComparison.OrdinalIgnoreCase)
+				&& (!explicitScope || (i.Scope == IngredientScope.Farm) == (scope == IngredientScope.Farm))
+				&& (i.Scope != IngredientScope.Farm || farmCell.Length == 0 || i.FarmName.Equals(farmCell, StringComparison.OrdinalIgnoreCase)));
 		if (current != null && itemNo is long number && current.ItemNo != number)
 			throw new DomainException($"编号 {number} 与已有原料不一致。");
 		// An explicit ownership may not move an existing item to another scope.

@@ -452,9 +452,9 @@ public static class NutritionEngine
             NutrientKind.AtLeast, false, 2, 0, reqCur.MpRequiredG, null, true));
         // These two rows compare the requirements of the two predictions, not diet supply.
         rows.Add(Row("mpm", "维持需要代谢蛋白(MPm)", reqCur.MpMaintG, reqCur.MpMaintG, reqCmp.MpMaintG,
-            NutrientKind.Info, false, 9, 0, null, null, true));
+            NutrientKind.Info, false, 9, 0, null, null, false));
         rows.Add(Row("mpg", "增重需要代谢蛋白(MPg)", reqCur.MpGainG, reqCur.MpGainG, reqCmp.MpGainG,
-            NutrientKind.Info, false, 9, 0, null, null, true));
+            NutrientKind.Info, false, 9, 0, null, null, false));
 
         rows.Add(Row("ash", "粗灰分(%干基)", null, d1.AshPct, d2.AshPct, NutrientKind.Info, true, 4, 2, null, 12, false));
         rows.Add(Row("salt", "盐(%干基)", 0.25, d1.SaltPct, d2.SaltPct, NutrientKind.Range, true, 3, 2, 0.15, 0.6, true));

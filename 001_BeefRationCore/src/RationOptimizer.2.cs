@@ -43,7 +43,7 @@ public static class RationOptimizer
         for (var level = 0; level <= 9; level++)
         {
             active = bounded.Where(l => SupportsLinear(l.Key) && l.RelaxOrder > level).ToList();
-            var attempt = SolveOnce(ingredients, active);
+            var attempt = SolveOnce(ingredients, active, animal.BodyWeight);
             if (!attempt.Feasible) continue;
             result = attempt;
             // Every limit with order ≤ level is reported as relaxed. This includes those with
@@ -53,18 +53,18 @@ public static class RationOptimizer
         }
         // Only the limits that were finally enforced feed the sensitivity loops below. Shadow
         // prices therefore never exist for relaxed or unsupported keys.
-        if (result == null || !result.Feasible) return new OptimizeResult { Message = InfeasibleAdvice(ingredients, bounded) };
+        if (result == null || !result.Feasible) return new OptimizeResult { Message = InfeasibleAdvice(ingredients, bounded, animal.BodyWeight) };
 
         var x = result.X;
         var cost = CostOf(ingredients, x);
         var shadow = new Dictionary<string, double>();
         foreach (var limit in active)
         {
-            var value = Shadow(ingredients, active, cost, limit);
+            var value = Shadow(ingredients, active, cost, limit, animal.BodyWeight);
             if (value.HasValue && !double.IsNaN(value.Value)) shadow[limit.Key] = value.Value;
         }
         var opportunity = new double[ingredients.Count];
-        for (var i = 0; i < ingredients.Count; i++) opportunity[i] = Opportunity(ingredients, active, x, cost, i);
+        for (var i = 0; i < ingredients.Count; i++) opportunity[i] = Opportunity(ingredients, active, x, cost, i, animal.BodyWeight);
 
         var parts = new List<string> { "线性规划已得到当前约束下的最低成本配方。" };
         if (relaxed.Count > 0) parts.Add("下列约束在现有原料下无法同时满足，本次没有强制：" + string.Join("、", relaxed) + "。");
@@ -182,7 +182,7 @@ public static class RationOptimizer
         return total;
     }
 
-    private static LinearProgram.Result SolveOnce(IReadOnlyList<OptimizeIngredient> ingredients, IReadOnlyList<NutrientLimit> limits, int? forceIndex = null)
+    private static LinearProgram.Result SolveOnce(IReadOnlyList<OptimizeIngredient> ingredients, IReadOnlyList<NutrientLimit> limits, double bodyWeight, int? forceIndex = null)
     {
         var n = ingredients.Count;
         var lb = ingredients.Select(i => Math.Max(0, i.MinKg)).ToArray();
@@ -235,6 +235,11 @@ public static class RationOptimizer
                     break;
                 case "dmi":
                     Absolute(u => u.Dm);
+                    break;
+                case "dmi_pct_bw":
+                    // Body weight is fixed for the run, so DM·100/BW stays linear; no weight gives
+                    // 0, as in the evaluation.
+                    Absolute(u => bodyWeight > 0 ? u.Dm * 100 / bodyWeight : 0);
                     break;
                 case "forage_dm":
                     Absolute(u => u.ForageDm);
@@ -452,7 +457,7 @@ public static class RationOptimizer
 
     /// <summary>收紧一个约束后重新求解，以成本差分估算该约束的影子价格。</summary>
     private static double? Shadow(IReadOnlyList<OptimizeIngredient> ingredients, List<NutrientLimit> active,
-        double cost, NutrientLimit limit)
+        double cost, NutrientLimit limit, double bodyWeight)
     {
         // The limit is tightened by a key-specific step. A minimum is raised, pulling the maximum
         // up with it if needed. With no minimum, the maximum is lowered but not below 0.
@@ -467,7 +472,7 @@ public static class RationOptimizer
         else if (max.HasValue) max = Math.Max(limit.Min ?? 0, max.Value - delta);
         else return null;
         var changed = Clone(active, limit.Key, min, max);
-        var attempt = SolveOnce(ingredients, changed);
+        var attempt = SolveOnce(ingredients, changed, bodyWeight);
         // If the tightened problem has no solution, no price is reported for this key rather than
         // an infinite one.
         if (!attempt.Feasible) return null;
@@ -479,13 +484,13 @@ public static class RationOptimizer
 
     /// <summary>强制增加一种原料用量后重新求解，以成本差分估算其机会成本。</summary>
     private static double Opportunity(IReadOnlyList<OptimizeIngredient> ingredients, List<NutrientLimit> active,
-        double[] x, double cost, int index)
+        double[] x, double cost, int index, double bodyWeight)
     {
         // The ingredient is forced to at least x + step, and the change in the optimum cost per kg
         // is its opportunity cost. If neither step size is feasible, the result is NaN.
         foreach (var step in Steps(ingredients[index]))
         {
-            var attempt = SolveOnce(ShiftIngredient(ingredients, x, index, step), active);
+            var attempt = SolveOnce(ShiftIngredient(ingredients, x, index, step), active, bodyWeight);
             if (!attempt.Feasible) continue;
             var value = (attempt.Objective - cost) / step;
             return Math.Abs(value) < 0.0001 ? 0 : value;
@@ -731,12 +736,12 @@ public static class RationOptimizer
         return next;
     }
 
-    private static string InfeasibleAdvice(IReadOnlyList<OptimizeIngredient> ingredients, List<NutrientLimit> bounded)
+    private static string InfeasibleAdvice(IReadOnlyList<OptimizeIngredient> ingredients, List<NutrientLimit> bounded, double bodyWeight)
     {
         var supported = bounded.Where(l => SupportsLinear(l.Key)).ToList();
         // With no nutrient limits, only the ingredient bounds remain. If even that fails, nutrient
         // advice would be misleading.
-        if (!SolveOnce(ingredients, []).Feasible)
+        if (!SolveOnce(ingredients, [], bodyWeight).Feasible)
             return "线性规划没有得到配方。原料上下限本身无法满足，请提高原料上限或下调原料下限。";
 
         var sideAdvice = new List<string>();
@@ -744,8 +749,8 @@ public static class RationOptimizer
         {
             // Each side of each limit is dropped alone. Any single side whose removal restores
             // feasibility is offered as advice.
-            if (limit.Min.HasValue && SolveOnce(ingredients, DropSide(supported, limit.Key, dropMin: true)).Feasible) sideAdvice.Add("下调" + Display(limit) + "的下限");
-            if (limit.Max.HasValue && SolveOnce(ingredients, DropSide(supported, limit.Key, dropMax: true)).Feasible) sideAdvice.Add("上调" + Display(limit) + "的上限");
+            if (limit.Min.HasValue && SolveOnce(ingredients, DropSide(supported, limit.Key, dropMin: true), bodyWeight).Feasible) sideAdvice.Add("下调" + Display(limit) + "的下限");
+            if (limit.Max.HasValue && SolveOnce(ingredients, DropSide(supported, limit.Key, dropMax: true), bodyWeight).Feasible) sideAdvice.Add("上调" + Display(limit) + "的上限");
         }
         if (sideAdvice.Count > 0)
             return "线性规划没有得到配方。请" + string.Join("，", sideAdvice) + "。";
@@ -755,10 +760,10 @@ public static class RationOptimizer
         // If no single side suffices, limits are removed greedily for up to 8 passes. Each pass
         // prefers the first limit whose removal alone makes the rest feasible, otherwise the first
         // remaining one.
-        for (var pass = 0; pass < 8 && remaining.Count > 0 && !SolveOnce(ingredients, remaining).Feasible; pass++)
+        for (var pass = 0; pass < 8 && remaining.Count > 0 && !SolveOnce(ingredients, remaining, bodyWeight).Feasible; pass++)
         {
             var chosen = remaining
-                .FirstOrDefault(limit => SolveOnce(ingredients, remaining.Where(l => l.Key != limit.Key).ToList()).Feasible)
+                .FirstOrDefault(limit => SolveOnce(ingredients, remaining.Where(l => l.Key != limit.Key).ToList(), bodyWeight).Feasible)
                 ?? remaining[0];
             if (chosen.Min.HasValue) relaxed.Add("下调" + Display(chosen) + "的下限");
             if (chosen.Max.HasValue) relaxed.Add("上调" + Display(chosen) + "的上限");

@@ -47,6 +47,28 @@ public sealed class DietTests
     }
 
     [Fact]
+    public void MpRequirementRowsTakeTheirDifferenceAgainstTheCompareAnimal()
+    {
+        var diet = DietBuilder.Expand([new FormulaLineRecord { IngredientId = 1, AsFedKg = 8 }], Ingredients, Mixes);
+        var rows = NutritionEngine.EvaluateDiet(new AnimalInput(), diet, diet, new AnimalInput { StartWeight = 450, EndWeight = 500 }).ToDictionary(r => r.Key);
+
+        foreach (var row in new[] { rows["mpm"], rows["mpg"] })
+        {
+            Assert.NotEqual(row.Current, row.Compare, 6);
+            Assert.Equal(row.Current - row.Compare, row.Difference, 6);
+        }
+    }
+
+    [Fact]
+    public void OnlyBullsGetTheHigherMaintenance()
+    {
+        var steer = NutritionEngine.Predict(new AnimalInput()).NemMaintMcal;
+
+        Assert.Equal(steer * 1.15, NutritionEngine.Predict(new AnimalInput { Sex = CattleSex.Bull }).NemMaintMcal, 6);
+        Assert.Equal(steer, NutritionEngine.Predict(new AnimalInput { Sex = CattleSex.Heifer }).NemMaintMcal, 6);
+    }
+
+    [Fact]
     public void ExpandFallsBackToTheMixAndDropsAMissingComponentsShare()
     {
         var mixes = new Dictionary<long, IReadOnlyList<MixedFeedLineRecord>>

@@ -43,6 +43,17 @@ public sealed class OptimizerTests
         Assert.Equal(16, result.Cost, 6);
     }
 
+    [Fact]
+    public void LinearHoldsIntakeAsAShareOfBodyWeight()
+    {
+        var share = new NutrientLimit { Key = "dmi_pct_bw", Name = "采食量占体重", Min = 2.4, RelaxOrder = 10 };
+        var result = RationOptimizer.Solve(new AnimalInput(), Feeds(), [share, Cp(16)], OptimizeMode.Linear);
+
+        // 2.4% of the default 375 kg is 9 kg DM, so 11.25 kg as fed split 4 : 1 for CP 16%.
+        Assert.True(result.Success);
+        Assert.Equal([9, 2.25], result.AsFedKg.Select(v => Math.Round(v, 6)));
+    }
+
     [Theory]
     [InlineData(1, true, "下列约束在现有原料下无法同时满足，本次没有强制：粗蛋白。")]
     [InlineData(10, false, "线性规划没有得到配方。请下调采食量的下限，下调粗蛋白的下限。")]

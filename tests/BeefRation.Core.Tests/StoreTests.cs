@@ -113,6 +113,27 @@ public sealed class StoreTests : IDisposable
     }
 
     [Fact]
+    public void UnnumberedFarmRowUpdatesTheSameNamedItemOfTheFarmItNames()
+    {
+        var user = _db.Register("13800000009", "secret1");
+        var one = _db.CreateFarm(user.Id, "一场", "");
+        var two = _db.CreateFarm(user.Id, "二场", "");
+        IngredientRecord Silage(IngredientScope scope, long? farm) =>
+            new() { Scope = scope, FarmId = farm, Profile = new IngredientProfile { Name = "全株青贮", Price = 0.5 } };
+        _db.SaveIngredient(user.Id, Silage(IngredientScope.User, null));
+        _db.SaveIngredient(user.Id, Silage(IngredientScope.Farm, one));
+        var target = _db.SaveIngredient(user.Id, Silage(IngredientScope.Farm, two));
+
+        var result = _db.ImportIngredients(user.Id, "原料名称,归属,农场,价格元每kg\n全株青贮,农场,二场,0.6\n");
+
+        Assert.Empty(result.Errors);
+        var silages = _db.GetIngredients(user.Id).Where(i => i.Profile.Name == "全株青贮").ToList();
+        Assert.Equal(3, silages.Count);
+        Assert.Equal((two, 0.6), silages.Where(i => i.Id == target).Select(i => (i.FarmId!.Value, i.Profile.Price)).Single());
+        Assert.All(silages.Where(i => i.Id != target), i => Assert.Equal(0.5, i.Profile.Price));
+    }
+
+    [Fact]
     public void MixedFeedIsSavedWithLinesAndBackupRestoresIntoAnotherAccount()
     {
         var user = _db.Register("13800000005", "secret1");
