@@ -265,6 +265,12 @@ public partial class MainWindow : Window
             SetStatus("正在下载安装包…");
             var progress = new Progress<double>(percent => SetStatus($"正在下载安装包 {percent:0}%"));
             var installer = await _updates.DownloadAppAsync(_session.User.Phone, progress);
+            // The open page is saved before the installer starts; a page that refuses keeps the app
+            // running so its edits are not lost to the shutdown.
+            if (!FlushCurrent())
+            {
+                return;
+            }
             SetStatus("安装包已校验，正在启动安装…");
             // The shell opens the installer. The app then shuts down so the installer can replace
             // its files.
@@ -472,7 +478,10 @@ public partial class MainWindow : Window
             return;
         }
         var id = _session.Farm.Id;
-        Ui.Guard(() => _session.Database.DeleteFarm(_session.User.Id, id));
+        if (!Ui.Guard(() => _session.Database.DeleteFarm(_session.User.Id, id)))
+        {
+            return;
+        }
         _session.LoadFarms(null, null);
         SetStatus("已删除农场");
     }
@@ -599,7 +608,10 @@ public partial class MainWindow : Window
             return;
         }
         var id = _session.Formula.Id;
-        Ui.Guard(() => _session.Database.DeleteFormula(id));
+        if (!Ui.Guard(() => _session.Database.DeleteFormula(id)))
+        {
+            return;
+        }
         _session.ReloadFormulasKeepingSelection();
         SetStatus("已删除配方");
     }

@@ -218,9 +218,14 @@ public partial class OptimizeWindow : Window
         // TextBox pushes to its source only on lost focus by default. Stamp reads the view models,
         // so the text is pushed now.
         box.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
-        // An edit that brings the text back to the last-run (or opened) limits does not invalidate
-        // the result.
-        if (Stamp() == _limitStamp) return;
+        // An edit that brings the text back to the last-run (or opened) limits makes a successful
+        // result usable again.
+        if (Stamp() == _limitStamp)
+        {
+            _dirty = !_hasResult;
+            AdoptButton.IsEnabled = _hasResult;
+            return;
+        }
         _dirty = true;
         AdoptButton.IsEnabled = false;
         if (_hasResult)

@@ -336,9 +336,14 @@ public partial class PremixView : UserControl, IScreen
         if (farm == null) { MessageBox.Show("请先新建农场。", "肉牛日粮配方"); return; }
         string? name = Ui.Ask(Window.GetWindow(this), "新建精补料", "精补料名称");
         if (name == null) return;   // 取消：不建空白精补料、不动任何已有配方
+        // Switching to the new premix asks before dropping unsaved edits, as switching feeds does.
+        if (!Flush()) return;
         long id = 0;
         if (!Ui.Guard(() => id = _session.Database.SaveMixedFeed(new MixedFeedRecord
         { UserId = _session.User.Id, FarmId = farm.Id, Name = name, BatchKg = 1000 }))) return;
+        // The old feed's undo history must not be applied to, and saved into, the new one.
+        _undo.Clear();
+        _redo.Clear();
         LoadFeeds(id);
     }
 
@@ -347,8 +352,10 @@ public partial class PremixView : UserControl, IScreen
         if (NameBox.SelectedItem is not MixedFeedRecord feed) return;
         string? name = Ui.Ask(Window.GetWindow(this), "重命名精补料", "精补料名称", feed.Name);
         if (name == null) return;
+        var oldName = feed.Name;
         feed.Name = name;
-        if (!Ui.Guard(() => _session.Database.SaveMixedFeed(feed))) return;
+        // A failed save leaves the listed record under the name that is still stored.
+        if (!Ui.Guard(() => _session.Database.SaveMixedFeed(feed))) { feed.Name = oldName; return; }
         LoadFeeds(feed.Id);
     }
 
