@@ -208,9 +208,9 @@ public sealed partial class AppDatabase : IDisposable
             // start.
             if (sql.Contains("UNIQUE", StringComparison.OrdinalIgnoreCase))
             {
-                using var rb = connection.CreateCommand();
-                rb.CommandText = "PRAGMA foreign_keys=OFF";
-                rb.ExecuteNonQuery();
+                using var pragma = connection.CreateCommand();
+                pragma.CommandText = "PRAGMA foreign_keys=OFF";
+                pragma.ExecuteNonQuery();
                 using var tx = connection.BeginTransaction();
                 using var cmd = connection.CreateCommand();
                 cmd.Transaction = tx;
@@ -266,8 +266,8 @@ public sealed partial class AppDatabase : IDisposable
                     """;
                 cmd.ExecuteNonQuery();
                 tx.Commit();
-                rb.CommandText = "PRAGMA foreign_keys=ON";
-                rb.ExecuteNonQuery();
+                pragma.CommandText = "PRAGMA foreign_keys=ON";
+                pragma.ExecuteNonQuery();
             }
         }
         // Partial indexes replace the old table rule. Shared names are unique per user.
@@ -295,7 +295,7 @@ public sealed partial class AppDatabase : IDisposable
         }
         foreach (var userId in users)
         {
-            var base0 = new List<long>();
+            var unnumberedBase = new List<long>();
             using (var cmd = connection.CreateCommand())
             {
                 // Ordering by id makes the numbering repeatable, with older rows getting lower
@@ -303,7 +303,7 @@ public sealed partial class AppDatabase : IDisposable
                 cmd.CommandText = "SELECT id FROM ingredients WHERE user_id=$u AND scope='Base' AND item_no=0 ORDER BY id";
                 cmd.Parameters.AddWithValue("$u", userId);
                 using var reader = cmd.ExecuteReader();
-                while (reader.Read()) base0.Add(reader.GetInt64(0));
+                while (reader.Read()) unnumberedBase.Add(reader.GetInt64(0));
             }
             long next = 1;
             using (var cmd = connection.CreateCommand())
@@ -318,7 +318,7 @@ public sealed partial class AppDatabase : IDisposable
                 // base numbers 1, 2 and 7 give 8.
                 next = Convert.ToInt64(cmd.ExecuteScalar()) + 1;
             }
-            foreach (var id in base0)
+            foreach (var id in unnumberedBase)
             {
                 // Numbers above BaseNumberLimit are never given out. Base rows left over keep
                 // item_no 0, and SyncBaseLibrary then demotes them if they are used or deletes
@@ -341,15 +341,15 @@ public sealed partial class AppDatabase : IDisposable
                 // here, including Base rows.
                 custom = Convert.ToInt64(cmd.ExecuteScalar()) + 1;
             }
-            var user0 = new List<long>();
+            var unnumberedOthers = new List<long>();
             using (var cmd = connection.CreateCommand())
             {
                 cmd.CommandText = "SELECT id FROM ingredients WHERE user_id=$u AND scope<>'Base' AND item_no=0 ORDER BY id";
                 cmd.Parameters.AddWithValue("$u", userId);
                 using var reader = cmd.ExecuteReader();
-                while (reader.Read()) user0.Add(reader.GetInt64(0));
+                while (reader.Read()) unnumberedOthers.Add(reader.GetInt64(0));
             }
-            foreach (var id in user0)
+            foreach (var id in unnumberedOthers)
             {
                 SetItemNo(connection, userId, id, custom);
                 custom++;
@@ -405,10 +405,10 @@ public sealed partial class AppDatabase : IDisposable
         // count, and the result is at least 301. Codes "305", "A1" and "12" give "306"; no codes
         // at all give "301".
         long n = 301;
-        using var gr = cmd.ExecuteReader();
-        while (gr.Read())
+        using var reader = cmd.ExecuteReader();
+        while (reader.Read())
         {
-            long v; if (long.TryParse(gr.GetString(0).Trim(), out v) && v >= n) n = v + 1;
+            long v; if (long.TryParse(reader.GetString(0).Trim(), out v) && v >= n) n = v + 1;
         }
         return n.ToString();
     }

@@ -84,7 +84,7 @@ SELECT last_insert_rowid();
         cmd.Parameters.AddWithValue("$phone", phone);
         cmd.Parameters.Add("$hash", SqliteType.Blob).Value = hash;
         cmd.Parameters.Add("$salt", SqliteType.Blob).Value = salt;
-        cmd.Parameters.AddWithValue("$iter", 100_000);
+        cmd.Parameters.AddWithValue("$iter", PasswordHasher.Iterations);
         cmd.Parameters.AddWithValue("$at", Now());
         try
         {
@@ -140,7 +140,7 @@ WHERE phone = $phone
 """;
         cmd.Parameters.Add("$hash", SqliteType.Blob).Value = hash;
         cmd.Parameters.Add("$salt", SqliteType.Blob).Value = salt;
-        cmd.Parameters.AddWithValue("$iter", 100_000);
+        cmd.Parameters.AddWithValue("$iter", PasswordHasher.Iterations);
         cmd.Parameters.AddWithValue("$phone", phone);
         // Zero rows means no user has this normalized phone.
         if (cmd.ExecuteNonQuery() != 1)
@@ -179,7 +179,7 @@ SELECT last_insert_rowid();
         cmd.Parameters.AddWithValue("$phone", phone);
         cmd.Parameters.Add("$hash", SqliteType.Blob).Value = hash;
         cmd.Parameters.Add("$salt", SqliteType.Blob).Value = salt;
-        cmd.Parameters.AddWithValue("$iter", 100_000);
+        cmd.Parameters.AddWithValue("$iter", PasswordHasher.Iterations);
         cmd.Parameters.AddWithValue("$at", Now());
         try
         {

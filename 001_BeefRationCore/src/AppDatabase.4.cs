@@ -5,13 +5,11 @@ namespace BeefRation.Core;
 
 public sealed partial class AppDatabase : IDisposable
 {
-    private static FormulaRecord ReadFormula(SqliteDataReader reader) => ReadFormulaCore(reader);
-
     /// <summary>
     /// Reads a SELECT * row of formulas; enum columns go through the lenient Catalogs parsers, so
     /// older or foreign spellings still load.
     /// </summary>
-    private static FormulaRecord ReadFormulaCore(SqliteDataReader reader)
+    private static FormulaRecord ReadFormula(SqliteDataReader reader)
     {
         double D(string name) => reader.GetDouble(reader.GetOrdinal(name));
         string T(string name) => reader.GetString(reader.GetOrdinal(name));

@@ -198,7 +198,7 @@ public sealed partial class AppDatabase : IDisposable
         var all = GetIngredients(userId).ToList();
         var farms = GetFarms(userId).ToList();
         var nextBase = all.Where(i => i.Scope == IngredientScope.Base).Select(i => i.ItemNo).DefaultIfEmpty(0).Max() + 1;
-        var nextUser = Math.Max(300, all.Where(i => i.ItemNo >= 301).Select(i => i.ItemNo).DefaultIfEmpty(300).Max()) + 1;
+        var nextUser = Math.Max(BaseNumberLimit, all.Where(i => i.ItemNo >= GeneratedNumberStart).Select(i => i.ItemNo).DefaultIfEmpty(BaseNumberLimit).Max()) + 1;
         foreach (var row in rows)
         {
             try

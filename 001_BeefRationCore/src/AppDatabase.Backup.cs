@@ -126,7 +126,7 @@ WHERE m.user_id=$u
             // inserted with a null compare ID, and the ID is patched once every formula has its
             // new ID.
             var deferredFormulaCompares = new List<(long NewId, long OldCompareId)>();
-            foreach (var formulaRow in ReadRows(connection, transaction, "SELECT * FROM backup.formulas ORDER BY id", ReadFormulaCore))
+            foreach (var formulaRow in ReadRows(connection, transaction, "SELECT * FROM backup.formulas ORDER BY id", ReadFormula))
             {
                 if (!farms.TryGetValue(formulaRow.FarmId, out var newFarmId))
                     throw new DomainException($"配方“{formulaRow.Name}”找不到对应农场。");

@@ -57,7 +57,7 @@ public sealed partial class AppDatabase
 		{
 			if (record.Scope == IngredientScope.Base)
 			{
-				if (nextBase > 300) throw new DomainException("基础原料编号已用到 300。");
+				if (nextBase > BaseNumberLimit) throw new DomainException("基础原料编号已用到 300。");
 				record.ItemNo = nextBase++;
 			}
 			else record.ItemNo = nextOther++;

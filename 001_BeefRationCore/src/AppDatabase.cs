@@ -110,7 +110,7 @@ public sealed partial class AppDatabase : IDisposable
             var remappedFormulas = new Dictionary<long, long>();
             var cmpLinks = new List<(long newId, long oldCompareId)>();
             foreach (var formula in ReadRows(connection, tx,
-                "SELECT * FROM backup.formulas ORDER BY id", ReadFormulaCore))
+                "SELECT * FROM backup.formulas ORDER BY id", ReadFormula))
             {
                 if (!remappedFarms.TryGetValue(formula.FarmId, out var newFarmId))
                 {

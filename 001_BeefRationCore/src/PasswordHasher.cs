@@ -6,7 +6,7 @@ public static class PasswordHasher
 {
     // AppDatabase stores this count with each new hash; Verify takes the stored count, so a later
     // change here keeps old hashes valid.
-    private const int Iterations = 100_000;
+    public const int Iterations = 100_000;
     private const int SaltBytes = 16;
     private const int HashBytes = 32;
 
