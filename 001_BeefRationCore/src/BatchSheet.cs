@@ -63,22 +63,22 @@ public static class BatchSheet
     public static IReadOnlyList<BatchRow> Build(IReadOnlyList<(string, double)> lines, double startPortions, double stepPortions)
     {
         var (p1, p2, p3) = Portions(startPortions, stepPortions);
-        double r1 = 0, r2 = 0, r3 = 0, total = 0;
+        double scale1 = 0, scale2 = 0, scale3 = 0, total = 0;
         var rows = new List<BatchRow>();
         int order = 1;
         foreach (var (name, kg) in lines)
         {
-            var a1 = PortionKg(p1, kg);
-            var a2 = PortionKg(p2, kg);
-            var a3 = PortionKg(p3, kg);
+            var amount1 = PortionKg(p1, kg);
+            var amount2 = PortionKg(p2, kg);
+            var amount3 = PortionKg(p3, kg);
             // Summing the rounded amounts keeps the scale reading equal to the sum of the amounts
             // actually weighed.
-            r1 += a1; r2 += a2; r3 += a3; total += kg;
+            scale1 += amount1; scale2 += amount2; scale3 += amount3; total += kg;
             rows.Add(new BatchRow { Order = order++, Name = name, FormulaKg = kg,
-                Portions1 = a1, Scale1 = r1, Portions2 = a2, Scale2 = r2, Portions3 = a3, Scale3 = r3 });
+                Portions1 = amount1, Scale1 = scale1, Portions2 = amount2, Scale2 = scale2, Portions3 = amount3, Scale3 = scale3 });
         }
         rows.Add(new BatchRow { Name = "合计", FormulaKg = total,
-            Portions1 = r1, Scale1 = r1, Portions2 = r2, Scale2 = r2, Portions3 = r3, Scale3 = r3, IsTotal = true });
+            Portions1 = scale1, Scale1 = scale1, Portions2 = scale2, Scale2 = scale2, Portions3 = scale3, Scale3 = scale3, IsTotal = true });
         return rows;
     }
 

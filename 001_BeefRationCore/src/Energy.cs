@@ -29,36 +29,36 @@ public static class Energy
     {
         if (paf <= 0) paf = 1;
         // The NDF term is net of NDICP; each component is floored at zero.
-        var nfe = Math.Max(0, 100 - (ndf - ndicp) - cp - fat - ash);
-        var hemicellulose = Math.Max(0, ndf - ndicp);
-        var eff = Math.Max(0, fat - 1);
-        var indigFrac = 0d;
+        var nfc = Math.Max(0, 100 - (ndf - ndicp) - cp - fat - ash);
+        var ndfn = Math.Max(0, ndf - ndicp);
+        var fa = Math.Max(0, fat - 1);
+        var cpDigestibility = 0d;
         if (cp > 0)
         {
             // Guarded by cp > 0; with no protein the protein term stays 0.
-            var uiv = Math.Clamp(adicp / cp, 0, 1);
-            indigFrac = forage ? Math.Exp(-1.2 * uiv) : Math.Max(0, 1 - 0.4 * uiv);
+            var adicpOfCp = Math.Clamp(adicp / cp, 0, 1);
+            cpDigestibility = forage ? Math.Exp(-1.2 * adicpOfCp) : Math.Max(0, 1 - 0.4 * adicpOfCp);
         }
-        var uip = cp * indigFrac;
-        var dnfe = 0.98 * nfe * paf;
-        var dhc = 0d;
-        if (hemicellulose > 0)
+        var tdCp = cp * cpDigestibility;
+        var tdNfc = 0.98 * nfc * paf;
+        var tdNdf = 0d;
+        if (ndfn > 0)
         {
-            // Lignin is capped just under hemicellulose so the ratio stays below 1.
-            var lig = Math.Min(Math.Max(0, lignin), hemicellulose * 0.999);
-            var ratio = lig / hemicellulose;
-            dhc = 0.75 * (hemicellulose - lig) * (1 - Math.Pow(ratio, 0.667));
-            if (dhc < 0) dhc = 0;
+            // Lignin is capped just under the N-free NDF so the ratio stays below 1.
+            var lig = Math.Min(Math.Max(0, lignin), ndfn * 0.999);
+            var ratio = lig / ndfn;
+            tdNdf = 0.75 * (ndfn - lig) * (1 - Math.Pow(ratio, 0.667));
+            if (tdNdf < 0) tdNdf = 0;
         }
-        var tdn = dnfe + uip + 2.25 * eff + dhc - 7;
+        var tdn = tdNfc + tdCp + 2.25 * fa + tdNdf - 7;
         if (tdn < 0) tdn = 0;
-        var dee = (dnfe * 4.2 + dhc * 4.2 + uip * 5.6 + eff * 9.4) / 100 - 0.308;
-        if (dee < 0) dee = 0;
+        var de = (tdNfc * 4.2 + tdNdf * 4.2 + tdCp * 5.6 + fa * 9.4) / 100 - 0.308;
+        if (de < 0) de = 0;
         var e = FromTdn(tdn);
-        var nemEst = Math.Max(0, 1.01 * dee - 0.45 + 0.0046 * (fat - 3));
-        var negEst = 0.703 * nemEst - 0.19 + (0.097 * nemEst + 0.19) / 97.0 * (fat - 3);
-        if (negEst < 0) negEst = 0;
-        // Carries both the TDN-based NEg and the composition estimate negEst.
-        return new FeedEnergy(tdn, dee, e.Me, e.Nem, e.Neg, negEst);
+        var meFromDe = Math.Max(0, 1.01 * de - 0.45 + 0.0046 * (fat - 3));
+        var nel = 0.703 * meFromDe - 0.19 + (0.097 * meFromDe + 0.19) / 97.0 * (fat - 3);
+        if (nel < 0) nel = 0;
+        // Carries both the TDN-based NEg and the composition estimate of NEl.
+        return new FeedEnergy(tdn, de, e.Me, e.Nem, e.Neg, nel);
     }
 }

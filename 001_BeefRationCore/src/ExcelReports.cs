@@ -6,7 +6,7 @@ namespace BeefRation.Core;
 public static class ExcelReports
 {
     public static void WriteDiet(string path, string farmName, FormulaRecord formula,
-        IReadOnlyList<(string Name, double Fresh, double Dry, double Cost, double Opt, double RiSelected, double RiOptimized, double Provided)> lines,
+        IReadOnlyList<(string Name, double Dm, double Price, double CompareKg, double Kg, double DmKg, double FedPct, double DmPct)> lines,
         IReadOnlyList<NutrientRow> nutrients)
     {
         using var workbook = new XLWorkbook();
@@ -24,8 +24,8 @@ public static class ExcelReports
         foreach (var line in lines)
         {
             row++;
-            sheet.Cell(row, 1).Value = line.Name; sheet.Cell(row, 2).Value = line.Fresh; sheet.Cell(row, 3).Value = line.Dry; sheet.Cell(row, 4).Value = line.Cost;
-            sheet.Cell(row, 5).Value = line.Opt; sheet.Cell(row, 6).Value = line.RiSelected; sheet.Cell(row, 7).Value = line.RiOptimized; sheet.Cell(row, 8).Value = line.Provided;
+            sheet.Cell(row, 1).Value = line.Name; sheet.Cell(row, 2).Value = line.Dm; sheet.Cell(row, 3).Value = line.Price; sheet.Cell(row, 4).Value = line.CompareKg;
+            sheet.Cell(row, 5).Value = line.Kg; sheet.Cell(row, 6).Value = line.DmKg; sheet.Cell(row, 7).Value = line.FedPct; sheet.Cell(row, 8).Value = line.DmPct;
         }
         Border(sheet.Range(tableStart, 1, row, headers.Length));
         // The empty third section shows zero as a blank cell. This is skipped when there are no
@@ -102,16 +102,16 @@ public static class ExcelReports
         // Price and dry matter in the total row are averages weighted by Pct. Example: 60% at 2.0
         // and 40% at 3.0 gives (120 + 120) / 100 = 2.4. A zero Pct sum writes 0 instead of
         // dividing.
-        double totalWeighKg = lines.Sum(line => line.Pct);
+        double totalPct = lines.Sum(line => line.Pct);
         foreach (var line in lines) { row++;
             sheet.Cell(row, 1).Value = line.Name; sheet.Cell(row, 2).Value = line.Price; sheet.Cell(row, 3).Value = line.Dry; sheet.Cell(row, 4).Value = line.Pct;
             sheet.Cell(row, 5).Value = line.WeighKg; sheet.Cell(row, 6).Value = line.PackKg; sheet.Cell(row, 7).Value = line.Packs; }
         row++;
         sheet.Cell(row, 1).Value = "合计";
-        sheet.Cell(row, 2).Value = totalWeighKg > 0 ? lines.Sum(line => line.Pct * line.Price) / totalWeighKg : 0;
-        sheet.Cell(row, 3).Value = totalWeighKg > 0 ? lines.Sum(line => line.Pct * line.Dry) / totalWeighKg : 0;
+        sheet.Cell(row, 2).Value = totalPct > 0 ? lines.Sum(line => line.Pct * line.Price) / totalPct : 0;
+        sheet.Cell(row, 3).Value = totalPct > 0 ? lines.Sum(line => line.Pct * line.Dry) / totalPct : 0;
         // Pack weight stays blank in the total row because pack sizes do not add.
-        sheet.Cell(row, 4).Value = totalWeighKg; sheet.Cell(row, 5).Value = lines.Sum(line => line.WeighKg); sheet.Cell(row, 7).Value = lines.Sum(line => line.Packs);
+        sheet.Cell(row, 4).Value = totalPct; sheet.Cell(row, 5).Value = lines.Sum(line => line.WeighKg); sheet.Cell(row, 7).Value = lines.Sum(line => line.Packs);
         sheet.Range(row, 1, row, headers.Length).Style.Font.Bold = true;
         // Formats start at the first data row and run through the total row, which always exists,
         // so the ranges are valid even with no lines.
@@ -123,7 +123,7 @@ public static class ExcelReports
         Border(sheet.Range(4, 1, row, headers.Length));
         sheet.Column(1).Width = 30;
         for (int column = 2; column <= headers.Length; column++) sheet.Column(column).Width = 10;
-        for (int selectedRow = 4; selectedRow <= row; selectedRow++) sheet.Row(selectedRow).Height = 18;
+        for (int sheetRow = 4; sheetRow <= row; sheetRow++) sheet.Row(sheetRow).Height = 18;
         workbook.SaveAs(path);
     }
 
@@ -167,7 +167,7 @@ public static class ExcelReports
         Border(sheet.Range(4, 1, row, headers.Length));
         sheet.Column(1).Width = 10; sheet.Column(2).Width = 30;
         for (int column = 3; column <= headers.Length; column++) sheet.Column(column).Width = 10;
-        for (int selectedRow = 4; selectedRow <= row; selectedRow++) sheet.Row(selectedRow).Height = 18;
+        for (int sheetRow = 4; sheetRow <= row; sheetRow++) sheet.Row(sheetRow).Height = 18;
         workbook.SaveAs(path);
     }
 

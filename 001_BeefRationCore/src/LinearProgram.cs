@@ -27,7 +27,7 @@ public static class LinearProgram
             return Fail("约束维度不一致。");
 
         var rows = new List<double[]>();
-        var ub = new List<double>();
+        var scaledRhs = new List<double>();
         var kindList = new List<int>();
         for (int i = 0; i < rhs.Length; i++)
         {
@@ -56,7 +56,7 @@ public static class LinearProgram
             }
             for (int j = 0; j < n; j++) row[j] /= scale;
             rows.Add(row);
-            ub.Add(b / scale);
+            scaledRhs.Add(b / scale);
             kindList.Add(kind);
         }
 
@@ -69,15 +69,15 @@ public static class LinearProgram
         }
 
         int m = rows.Count;
-        // geCount is the number of slack or surplus columns, one per non-equality row. leCount is
-        // the number of artificial columns, one per >= or = row.
-        int geCount = kindList.Count(s => s != 0);
-        int leCount = kindList.Count(s => s != -1);
+        // slackCount is the number of slack or surplus columns, one per non-equality row.
+        // artificialCount is the number of artificial columns, one per >= or = row.
+        int slackCount = kindList.Count(s => s != 0);
+        int artificialCount = kindList.Count(s => s != -1);
         int slackStart = n;
-        int artStart = n + geCount;
+        int artStart = n + slackCount;
         // Columns are laid out as decisions [0,n), slack/surplus [n,artStart), artificials
         // [artStart,width), with the right side at width.
-        int width = n + geCount + leCount;
+        int width = n + slackCount + artificialCount;
 
         // 表格布局：行 0..m-1 是约束，行 m 是目标函数；列 0..n-1 决策变量，width 是右端项。
         var table = new double[m + 1, width + 1];
@@ -87,7 +87,7 @@ public static class LinearProgram
         for (int i = 0; i < m; i++)
         {
             for (int j = 0; j < n; j++) table[i, j] = rows[i][j];
-            table[i, width] = ub[i];
+            table[i, width] = scaledRhs[i];
             switch (kindList[i])
             {
                 case -1: // <= 松弛量

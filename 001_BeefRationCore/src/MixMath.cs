@@ -98,7 +98,7 @@ public static class MixMath
         // Amino acids and RDP are fractions of CP, so they are weighted by each part's CP mass
         // rather than its DM. Equal DM with CP 10 and 30 and Lys 5 and 3 gives (50 + 90) / 40 =
         // 3.5.
-        double supply = 0, lys = 0, met = 0, his = 0, rdp = 0;
+        double cpMass = 0, lys = 0, met = 0, his = 0, rdp = 0;
         foreach (var (profile, percent) in parts)
         {
             if (percent <= 0)
@@ -106,19 +106,19 @@ public static class MixMath
                 continue;
             }
             var mass = percent / percentSum * profile.DmPercent * profile.Cp;
-            supply += mass;
+            cpMass += mass;
             lys += mass * profile.LysOfCp;
             met += mass * profile.MetOfCp;
             his += mass * profile.HisOfCp;
             rdp += mass * profile.RdpOfCp;
         }
         // Left at defaults when the blend carries no protein.
-        if (supply > 0)
+        if (cpMass > 0)
         {
-            p.LysOfCp = lys / supply;
-            p.MetOfCp = met / supply;
-            p.HisOfCp = his / supply;
-            p.RdpOfCp = rdp / supply;
+            p.LysOfCp = lys / cpMass;
+            p.MetOfCp = met / cpMass;
+            p.HisOfCp = his / cpMass;
+            p.RdpOfCp = rdp / cpMass;
         }
         return p;
     }

@@ -38,8 +38,7 @@ public static class NutritionEngine
         }
 
         // Example: NEm 6.0 / km 0.69 plus RE 5.0 / kg 0.45 gives 8.70 + 11.11 = 19.8 Mcal.
-        var megCalculated = ctx.NemMaint / km + re / kg;
-        var meRequired = megCalculated;
+        var meRequired = ctx.NemMaint / km + re / kg;
         // 3.61538 Mcal ME per kg TDN, so 19.8 Mcal gives 5.48 kg.
         var tdnRequired = meRequired / 3.61538;
         var (cp, forage, ndfMax, concentrate, peNdfMin, starch, fatMax, rdpMin) = AgeTargets(animal.AgeClass);
@@ -54,10 +53,10 @@ public static class NutritionEngine
         // Never below the age-class CP, and kept within 7 to 20%.
         double dmCp = Math.Clamp(Math.Max(cp, cpNrc), 7.0, 20.0);
 
-        var descNem = ctx.Dmi > 0 ? ctx.NemMaint / ctx.Dmi : 0;
-        var descNeg = ctx.Dmi > 0 ? re / ctx.Dmi : 0;
+        var nemConcTarget = ctx.Dmi > 0 ? ctx.NemMaint / ctx.Dmi : 0;
+        var negConcTarget = ctx.Dmi > 0 ? re / ctx.Dmi : 0;
         // With zero DMI the NEm and NEg targets are 0 and the TDN target is 68.
-        var descTdn = ctx.Dmi > 0 ? tdnRequired / ctx.Dmi * 100.0 : AssumedTdn;
+        var tdnPercentTarget = ctx.Dmi > 0 ? tdnRequired / ctx.Dmi * 100.0 : AssumedTdn;
 
         return new AnimalRequirement
         {
@@ -85,10 +84,10 @@ public static class NutritionEngine
             LysG = 0.064 * (ctx.MpMaint + mpGain),
             MetG = 0.020 * (ctx.MpMaint + mpGain),
             HisG = 0.025 * (ctx.MpMaint + mpGain),
-            NemConcTarget = descNem,
-            NegConcTarget = descNeg,
+            NemConcTarget = nemConcTarget,
+            NegConcTarget = negConcTarget,
             MeConcTarget = ctx.Dmi > 0 ? meRequired / ctx.Dmi : meDiet,
-            TdnPercentTarget = descTdn,
+            TdnPercentTarget = tdnPercentTarget,
             Notes = ctx.Notes,
         };
     }
@@ -122,30 +121,30 @@ public static class NutritionEngine
     private static double PendfFactor(DietSum sum)
     {
         if (sum.Dm <= 0.001) return 1.0;
-        var pef = sum.PeNdf / sum.Dm * 100.0;
-        if (pef >= 20) return 1.0;
+        var peNdfPct = sum.PeNdf / sum.Dm * 100.0;
+        if (peNdfPct >= 20) return 1.0;
         // Each peNDF point below 20% of DM cuts microbial supply by 2.5%. At 16% the factor is
         // 0.9; it reaches 0 at 0%.
-        return Math.Max(0, 1.0 - ((20.0 - pef) * 0.025));
+        return Math.Max(0, 1.0 - ((20.0 - peNdfPct) * 0.025));
     }
 
     private static ProteinBreakdown ProteinSupply(DietSum sum)
     {
-        var tdn = 130.0 * sum.Tdn * PendfFactor(sum);
-        var nitrogen = sum.Rdp * 1000.0 / 1.18;
+        var energyMcp = 130.0 * sum.Tdn * PendfFactor(sum);
+        var rdpMcp = sum.Rdp * 1000.0 / 1.18;
         // Microbial supply is limited by the lesser of energy (130 g per kg TDN) and RDP. Example:
         // 6 kg TDN gives 780, 0.8 kg RDP gives 678, so the usable amount is 678 and microbial MP
         // is 434 g.
-        var usableRdp = Math.Min(tdn, nitrogen);
-        var mcp = usableRdp * 0.64;
+        var mcp = Math.Min(energyMcp, rdpMcp);
+        var microMp = mcp * 0.64;
         // RUP is counted in grams at 80% digestibility.
         var rup = Math.Max(0, sum.Cp - sum.Rdp) * 1000.0 * 0.8;
-        var lys = mcp * 0.079 + sum.LysFromRup;
-        var met = mcp * 0.026 + sum.MetFromRup;
-        var his = mcp * 0.020 + sum.HisFromRup;
+        var lys = microMp * 0.079 + sum.LysFromRup;
+        var met = microMp * 0.026 + sum.MetFromRup;
+        var his = microMp * 0.020 + sum.HisFromRup;
         // The first slot receives the usable amount and the second receives the microbial MP
         // derived from it.
-        return new ProteinBreakdown(usableRdp, mcp, rup, mcp + rup, lys, met, his);
+        return new ProteinBreakdown(mcp, microMp, rup, microMp + rup, lys, met, his);
     }
 
     /// <summary>
@@ -158,24 +157,24 @@ public static class NutritionEngine
         var availableMpg = mpSupplyG - ctx.MpMaint;
         if (availableMpg <= 1) return 0;
 
-        double best = 0, previousSupply = 0;
+        double best = 0, previousNeed = 0;
         for (int i = 1; i <= 350; i++)
         {
             var gain = 3.5 * i / 350;
-            var supply = MpForGain(ctx, gain, RetainedEnergy(ctx, gain));
-            if (supply > availableMpg)
+            var need = MpForGain(ctx, gain, RetainedEnergy(ctx, gain));
+            if (need > availableMpg)
             {
-                var span = supply - previousSupply;
+                var span = need - previousNeed;
                 // Interpolates inside the step that crosses the supply. Example: 290 g at 0.80 kg,
                 // 310 g at 0.81 kg and 300 g available gives 0.80 + 0.01 × 0.5 = 0.805 kg.
-                if (span > 0.001) best += 0.01 * Math.Clamp((availableMpg - previousSupply) / span, 0, 1);
+                if (span > 0.001) best += 0.01 * Math.Clamp((availableMpg - previousNeed) / span, 0, 1);
                 break;
             }
             // The MP need is not guaranteed to rise with gain, because protein retained per kg
             // falls as RE/gain rises. If the need drops by more than 0.5 g, the search stops and
             // keeps the last gain before the drop.
-            if (i > 1 && supply < previousSupply - 0.5) break;
-            best = gain; previousSupply = supply;
+            if (i > 1 && need < previousNeed - 0.5) break;
+            best = gain; previousNeed = need;
         }
         return best;
     }
@@ -209,11 +208,11 @@ public static class NutritionEngine
         var bw = Math.Max(40, animal.BodyWeight);
         var sbw = bw * 0.96;
         var bcs = Math.Clamp(animal.Bcs, 1, 9);
-        var marblingFraction = animal.Marbling switch { Marbling.Ebf25 => 435.0, Marbling.Ebf27 => 462.0, Marbling.Ebf28 => 478.0, _ => 400.0 };
+        var referenceWeight = animal.Marbling switch { Marbling.Ebf25 => 435.0, Marbling.Ebf27 => 462.0, Marbling.Ebf28 => 478.0, _ => 400.0 };
         var matureEbw = Math.Clamp(Math.Max(40, animal.MatureWeight) * 0.96, 150.0, 1600.0);
         // Scales shrunk weight by a marbling-dependent constant over mature empty weight. Example:
         // SBW 400, mature 600 kg (576 after shrink) and the default 400 give 277.8.
-        var eqSbw = Math.Clamp(sbw * (marblingFraction / matureEbw), 80.0, 1200.0);
+        var eqSbw = Math.Clamp(sbw * (referenceWeight / matureEbw), 80.0, 1200.0);
         var eqEbw = 0.891 * eqSbw;
 
         // Scales maintenance with condition score: BCS 1 gives 0.8, 5 gives 1.0 and 9 gives 1.2.
@@ -243,9 +242,9 @@ public static class NutritionEngine
         if (useHighConcentrateIntake)
         {
             // This branch uses StartWeight rather than the averaged BodyWeight.
-            var startLw = Math.Max(40, animal.StartWeight) * 0.96;
+            var startSbw = Math.Max(40, animal.StartWeight) * 0.96;
             bool cow = animal.Sex is CattleSex.Cow or CattleSex.Heifer;
-            dmi = cow ? 3.184 + 0.01536 * startLw : 3.830 + 0.01430 * startLw;
+            dmi = cow ? 3.184 + 0.01536 * startSbw : 3.830 + 0.01430 * startSbw;
             notes.Add(cow
                 ? "日粮已达到高谷物水平，母牛和后备母牛的干物质采食量按 3.184 + 0.01536×初始绝食体重计算。"
                 : "日粮已达到高谷物水平，阉牛和公牛的干物质采食量按 3.830 + 0.0143×初始绝食体重计算。");
@@ -255,7 +254,7 @@ public static class NutritionEngine
             // NEm outside 0.40 to 3.2 is replaced by the NEm of a 68% TDN diet.
             var nemForIntake = dietNemConc is > 0.40 and < 3.2
                 ? dietNemConc.Value
-                : Energy.FromTdn(68.0).Nem;
+                : Energy.FromTdn(AssumedTdn).Nem;
             var bwMultiplier = 0.012425 + 0.019218 * nemForIntake - 0.007259 * nemForIntake * nemForIntake;
             // Example: NEm 1.8 gives a multiplier of 0.0235, so SBW 400 gives 9.4 kg. The
             // multiplier never goes below 1.2% of SBW.
@@ -298,11 +297,11 @@ public static class NutritionEngine
         // Minerals use RE at the animal's own DailyGain, whatever gain a caller evaluates later.
         var re = RetainedEnergy(ctx, animal.DailyGain);
         var proteinGain = NetProteinGain(animal.DailyGain, re);
-        var netProteinGItEbg = 0.016 * sbw + 3.9 * (proteinGain / 100.0);
-        var netProteinGStEbg = 0.0154 * sbw + 7.1 * (proteinGain / 100.0);
+        var netPhosphorusG = 0.016 * sbw + 3.9 * (proteinGain / 100.0);
+        var netCalciumG = 0.0154 * sbw + 7.1 * (proteinGain / 100.0);
         // The net amounts are divided by 0.50 and 0.68 to give dietary grams.
-        var calcium = netProteinGStEbg / 0.50;
-        var phosphorus = netProteinGItEbg / 0.68;
+        var calcium = netCalciumG / 0.50;
+        var phosphorus = netPhosphorusG / 0.68;
         // The `with` expression keeps the positional fields and sets the init-only mineral values,
         // which need the context to exist first.
         return ctx with { Calcium = calcium, Phosphorus = phosphorus, Notes = string.Join(Environment.NewLine, notes) };
@@ -360,13 +359,13 @@ public static class NutritionEngine
             cur.Dm > 0.05 ? cur.Monensin / cur.Dm : null);
         var reqCmpAnimal = compareAnimal ?? animal;
         var reqCmp = Predict(reqCmpAnimal,
-            cmp.Dm > 0.05 ? cmp.Nem / cmp.Dm : (double?)null,
-            cmp.Dm > 0.05 ? cmp.Me / cmp.Dm : (double?)null,
-            cmp.Dm > 0.05 ? cmp.Neg / cmp.Dm : (double?)null,
-            cmp.Dm > 0.05 ? cmp.Monensin / cmp.Dm : (double?)null);
+            cmp.Dm > 0.05 ? cmp.Nem / cmp.Dm : null,
+            cmp.Dm > 0.05 ? cmp.Me / cmp.Dm : null,
+            cmp.Dm > 0.05 ? cmp.Neg / cmp.Dm : null,
+            cmp.Dm > 0.05 ? cmp.Monensin / cmp.Dm : null);
 
-        var d1 = Describe(animal, reqCur, cur);
-        var d2 = Describe(compareAnimal ?? animal, reqCmp, cmp);
+        var curDesc = Describe(animal, reqCur, cur);
+        var cmpDesc = Describe(compareAnimal ?? animal, reqCmp, cmp);
 
         var rows = new List<NutrientRow>();
 
@@ -388,67 +387,67 @@ public static class NutritionEngine
             };
         }
 
-        rows.Add(Row("cost", "日粮成本(元/头/天)", null, d1.Cost, d2.Cost, NutrientKind.Info, true, 5, 2, null, null, false));
-        rows.Add(Row("meat_cost", "预估造肉成本(元/斤)", null, d1.MeatCost, d2.MeatCost, NutrientKind.Info, false, 1, 2, null, null, false));
-        rows.Add(Row("dm_pct", "干物质含量(%)", null, d1.DmPercent, d2.DmPercent, NutrientKind.Range, true, 5, 2, 35, 75, false));
+        rows.Add(Row("cost", "日粮成本(元/头/天)", null, curDesc.Cost, cmpDesc.Cost, NutrientKind.Info, true, 5, 2, null, null, false));
+        rows.Add(Row("meat_cost", "预估造肉成本(元/斤)", null, curDesc.MeatCost, cmpDesc.MeatCost, NutrientKind.Info, false, 1, 2, null, null, false));
+        rows.Add(Row("dm_pct", "干物质含量(%)", null, curDesc.DmPercent, cmpDesc.DmPercent, NutrientKind.Range, true, 5, 2, 35, 75, false));
 
-        rows.Add(Row("dmi", "干物质采食量DMI(kg)", reqCur.PredictedDmiKg, d1.Dmi, d2.Dmi,
+        rows.Add(Row("dmi", "干物质采食量DMI(kg)", reqCur.PredictedDmiKg, curDesc.Dmi, cmpDesc.Dmi,
             NutrientKind.Range, true, 8, 3, reqCur.PredictedDmiKg * 0.97, reqCur.PredictedDmiKg * 1.03, true));
         rows.Add(Row("dmi_pct_bw", "DMI占牛体重比(%)", animal.BodyWeight > 0 ? reqCur.PredictedDmiKg / animal.BodyWeight * 100.0 : null,
-            d1.DmiPctBw, d2.DmiPctBw, NutrientKind.Info, true, 5, 2, null, null, true));
+            curDesc.DmiPctBw, cmpDesc.DmiPctBw, NutrientKind.Info, true, 5, 2, null, null, true));
 
-        rows.Add(Row("forage_dm", "粗饲料采食量(kg干基)", reqCur.ForageDmMin, d1.ForageDm, d2.ForageDm,
+        rows.Add(Row("forage_dm", "粗饲料采食量(kg干基)", reqCur.ForageDmMin, curDesc.ForageDm, cmpDesc.ForageDm,
             NutrientKind.AtLeast, true, 5, 3, reqCur.ForageDmMin, null, true));
-        rows.Add(Row("forage_pct", "粗饲料比例(%干基)", reqCur.TargetForagePercent, d1.ForagePct, d2.ForagePct,
+        rows.Add(Row("forage_pct", "粗饲料比例(%干基)", reqCur.TargetForagePercent, curDesc.ForagePct, cmpDesc.ForagePct,
             NutrientKind.AtLeast, true, 5, 2, reqCur.TargetForagePercent, null, true));
 
-        rows.Add(Row("cp_kg", "粗蛋白(kg)", reqCur.PredictedDmiKg * reqCur.TargetCpPercent / 100.0, d1.CpKg, d2.CpKg,
+        rows.Add(Row("cp_kg", "粗蛋白(kg)", reqCur.PredictedDmiKg * reqCur.TargetCpPercent / 100.0, curDesc.CpKg, cmpDesc.CpKg,
             NutrientKind.AtLeast, true, 7, 3, reqCur.PredictedDmiKg * reqCur.TargetCpPercent / 100.0, null, true));
-        rows.Add(Row("cp_pct", "粗蛋白(%干基)", reqCur.TargetCpPercent, d1.CpPct, d2.CpPct,
+        rows.Add(Row("cp_pct", "粗蛋白(%干基)", reqCur.TargetCpPercent, curDesc.CpPct, cmpDesc.CpPct,
             NutrientKind.Range, true, 7, 2, Math.Max(7, reqCur.TargetCpPercent - 0.4), reqCur.TargetCpPercent + 5, true));
-        rows.Add(Row("rdp_kg", "瘤胃降解蛋白RDP(kg)", reqCur.PredictedDmiKg * reqCur.RdpMin / 100.0, d1.RdpKg, d2.RdpKg,
+        rows.Add(Row("rdp_kg", "瘤胃降解蛋白RDP(kg)", reqCur.PredictedDmiKg * reqCur.RdpMin / 100.0, curDesc.RdpKg, cmpDesc.RdpKg,
             NutrientKind.AtLeast, true, 5, 3, reqCur.PredictedDmiKg * reqCur.RdpMin / 100.0, null, true));
-        rows.Add(Row("rdp_pct", "瘤胃降解蛋白RDP(%干基)", reqCur.RdpMin, d1.RdpPct, d2.RdpPct,
+        rows.Add(Row("rdp_pct", "瘤胃降解蛋白RDP(%干基)", reqCur.RdpMin, curDesc.RdpPct, cmpDesc.RdpPct,
             NutrientKind.AtLeast, true, 5, 2, reqCur.RdpMin, reqCur.RdpMin + 6, true));
-        rows.Add(Row("rdp_of_cp", "瘤胃降解蛋白RDP(%CP)", null, d1.RdpOfCp, d2.RdpOfCp, NutrientKind.Info, true, 5, 2, null, null, false));
-        rows.Add(Row("soluble", "可溶性蛋白(%干基)", null, d1.SolublePct, d2.SolublePct, NutrientKind.Info, true, 5, 2, null, null, false));
-        rows.Add(Row("rup_kg", "过瘤胃蛋白RUP(kg)", null, d1.RupKg, d2.RupKg, NutrientKind.Info, true, 5, 3, null, null, false));
+        rows.Add(Row("rdp_of_cp", "瘤胃降解蛋白RDP(%CP)", null, curDesc.RdpOfCp, cmpDesc.RdpOfCp, NutrientKind.Info, true, 5, 2, null, null, false));
+        rows.Add(Row("soluble", "可溶性蛋白(%干基)", null, curDesc.SolublePct, cmpDesc.SolublePct, NutrientKind.Info, true, 5, 2, null, null, false));
+        rows.Add(Row("rup_kg", "过瘤胃蛋白RUP(kg)", null, curDesc.RupKg, cmpDesc.RupKg, NutrientKind.Info, true, 5, 3, null, null, false));
 
-        rows.Add(Row("fat", "脂肪(%干基)", reqCur.FatMax, d1.FatPct, d2.FatPct,
+        rows.Add(Row("fat", "脂肪(%干基)", reqCur.FatMax, curDesc.FatPct, cmpDesc.FatPct,
             NutrientKind.AtMost, true, 5, 2, null, reqCur.FatMax, true));
-        rows.Add(Row("starch_kg", "淀粉(kg)", null, d1.StarchKg, d2.StarchKg, NutrientKind.Info, true, 5, 3, null, null, false));
-        rows.Add(Row("starch_pct", "淀粉(%干基)", reqCur.StarchMax, d1.StarchPct, d2.StarchPct,
+        rows.Add(Row("starch_kg", "淀粉(kg)", null, curDesc.StarchKg, cmpDesc.StarchKg, NutrientKind.Info, true, 5, 3, null, null, false));
+        rows.Add(Row("starch_pct", "淀粉(%干基)", reqCur.StarchMax, curDesc.StarchPct, cmpDesc.StarchPct,
             NutrientKind.AtMost, true, 5, 2, null, reqCur.StarchMax, true));
-        rows.Add(Row("sugar", "可溶性糖(%干基)", null, d1.SugarPct, d2.SugarPct, NutrientKind.Info, true, 5, 2, null, 12, false));
+        rows.Add(Row("sugar", "可溶性糖(%干基)", null, curDesc.SugarPct, cmpDesc.SugarPct, NutrientKind.Info, true, 5, 2, null, 12, false));
 
-        rows.Add(Row("ndf", "中洗纤维NDF(%干基)", reqCur.NdfMin, d1.NdfPct, d2.NdfPct,
+        rows.Add(Row("ndf", "中洗纤维NDF(%干基)", reqCur.NdfMin, curDesc.NdfPct, cmpDesc.NdfPct,
             NutrientKind.AtLeast, true, 5, 2, reqCur.NdfMin, null, true));
-        rows.Add(Row("forage_ndf", "粗饲料NDF(%干基)", reqCur.ForageNdfMin, d1.ForageNdfPct, d2.ForageNdfPct,
+        rows.Add(Row("forage_ndf", "粗饲料NDF(%干基)", reqCur.ForageNdfMin, curDesc.ForageNdfPct, cmpDesc.ForageNdfPct,
             NutrientKind.AtLeast, true, 5, 2, reqCur.ForageNdfMin, null, true));
-        rows.Add(Row("pendf", "物理有效NDF(%干基)", reqCur.PeNdfMin, d1.PeNdfPct, d2.PeNdfPct,
+        rows.Add(Row("pendf", "物理有效NDF(%干基)", reqCur.PeNdfMin, curDesc.PeNdfPct, cmpDesc.PeNdfPct,
             NutrientKind.AtLeast, true, 5, 2, reqCur.PeNdfMin, null, true));
-        rows.Add(Row("ph", "瘤胃pH", animal.AgeClass == AgeClass.Calf ? 6.1 : 5.8, d1.Ph, d2.Ph,
+        rows.Add(Row("ph", "瘤胃pH", animal.AgeClass == AgeClass.Calf ? 6.1 : 5.8, curDesc.Ph, cmpDesc.Ph,
             NutrientKind.AtLeast, true, 1, 2, animal.AgeClass == AgeClass.Calf ? 6.1 : 5.8, 7.0, true));
 
-        rows.Add(Row("tdn_pct", "总消化养分TDN(%干基)", reqCur.TdnPercentTarget, d1.TdnPct, d2.TdnPct,
+        rows.Add(Row("tdn_pct", "总消化养分TDN(%干基)", reqCur.TdnPercentTarget, curDesc.TdnPct, cmpDesc.TdnPct,
             NutrientKind.AtLeast, true, 6, 2, Math.Max(45, reqCur.TdnPercentTarget - 2), null, true));
-        rows.Add(Row("tdn_kg", "总消化养分TDN(kg)", reqCur.TdnRequiredKg, d1.TdnKg, d2.TdnKg,
+        rows.Add(Row("tdn_kg", "总消化养分TDN(kg)", reqCur.TdnRequiredKg, curDesc.TdnKg, cmpDesc.TdnKg,
             NutrientKind.AtLeast, true, 6, 3, reqCur.TdnRequiredKg, null, true));
-        rows.Add(Row("me", "代谢能ME(Mcal)", reqCur.MeRequiredMcal, d1.Me, d2.Me,
+        rows.Add(Row("me", "代谢能ME(Mcal)", reqCur.MeRequiredMcal, curDesc.Me, cmpDesc.Me,
             NutrientKind.AtLeast, true, 6, 2, reqCur.MeRequiredMcal, null, true));
-        rows.Add(Row("me_conc", "代谢能ME(Mcal/kg)", reqCur.MeConcTarget, d1.MeConc, d2.MeConc, NutrientKind.Info, true, 6, 2, null, null, true));
+        rows.Add(Row("me_conc", "代谢能ME(Mcal/kg)", reqCur.MeConcTarget, curDesc.MeConc, cmpDesc.MeConc, NutrientKind.Info, true, 6, 2, null, null, true));
 
-        rows.Add(Row("nem", "维持净能NEm(Mcal)", reqCur.NemMaintMcal, d1.Nem, d2.Nem,
+        rows.Add(Row("nem", "维持净能NEm(Mcal)", reqCur.NemMaintMcal, curDesc.Nem, cmpDesc.Nem,
             NutrientKind.AtLeast, true, 6, 2, reqCur.NemMaintMcal, null, true));
-        rows.Add(Row("nem_conc", "维持净能NEm(Mcal/kg)", reqCur.NemConcTarget, d1.NemConc, d2.NemConc, NutrientKind.Info, true, 6, 2, null, null, true));
-        rows.Add(Row("neg", "增重净能NEg(Mcal)", reqCur.ReMcal, d1.Neg, d2.Neg,
+        rows.Add(Row("nem_conc", "维持净能NEm(Mcal/kg)", reqCur.NemConcTarget, curDesc.NemConc, cmpDesc.NemConc, NutrientKind.Info, true, 6, 2, null, null, true));
+        rows.Add(Row("neg", "增重净能NEg(Mcal)", reqCur.ReMcal, curDesc.Neg, cmpDesc.Neg,
             NutrientKind.AtLeast, true, 6, 2, reqCur.ReMcal, null, true));
-        rows.Add(Row("neg_conc", "增重净能NEg(Mcal/kg)", reqCur.NegConcTarget, d1.NegConc, d2.NegConc, NutrientKind.Info, true, 6, 2, null, null, true));
+        rows.Add(Row("neg_conc", "增重净能NEg(Mcal/kg)", reqCur.NegConcTarget, curDesc.NegConc, cmpDesc.NegConc, NutrientKind.Info, true, 6, 2, null, null, true));
 
-        rows.Add(Row("mcp", "微生物蛋白MCP(克)", null, d1.Mcp, d2.Mcp, NutrientKind.Info, false, 2, 0, null, null, false));
-        rows.Add(Row("micro_mp", "微生物代谢蛋白MP(克)", null, d1.MicroMp, d2.MicroMp, NutrientKind.Info, false, 2, 0, null, null, false));
-        rows.Add(Row("feed_mp", "饲料供应代谢蛋白(克)", null, d1.FeedMp, d2.FeedMp, NutrientKind.Info, true, 2, 0, null, null, false));
-        rows.Add(Row("total_mp", "总代谢蛋白(克)", reqCur.MpRequiredG, d1.TotalMp, d2.TotalMp,
+        rows.Add(Row("mcp", "微生物蛋白MCP(克)", null, curDesc.Mcp, cmpDesc.Mcp, NutrientKind.Info, false, 2, 0, null, null, false));
+        rows.Add(Row("micro_mp", "微生物代谢蛋白MP(克)", null, curDesc.MicroMp, cmpDesc.MicroMp, NutrientKind.Info, false, 2, 0, null, null, false));
+        rows.Add(Row("feed_mp", "饲料供应代谢蛋白(克)", null, curDesc.FeedMp, cmpDesc.FeedMp, NutrientKind.Info, true, 2, 0, null, null, false));
+        rows.Add(Row("total_mp", "总代谢蛋白(克)", reqCur.MpRequiredG, curDesc.TotalMp, cmpDesc.TotalMp,
             NutrientKind.AtLeast, false, 2, 0, reqCur.MpRequiredG, null, true));
         // These two rows compare the requirements of the two predictions, not diet supply.
         rows.Add(Row("mpm", "维持需要代谢蛋白(MPm)", reqCur.MpMaintG, reqCur.MpMaintG, reqCmp.MpMaintG,
@@ -456,47 +455,47 @@ public static class NutritionEngine
         rows.Add(Row("mpg", "增重需要代谢蛋白(MPg)", reqCur.MpGainG, reqCur.MpGainG, reqCmp.MpGainG,
             NutrientKind.Info, false, 9, 0, null, null, false));
 
-        rows.Add(Row("ash", "粗灰分(%干基)", null, d1.AshPct, d2.AshPct, NutrientKind.Info, true, 4, 2, null, 12, false));
-        rows.Add(Row("salt", "盐(%干基)", 0.25, d1.SaltPct, d2.SaltPct, NutrientKind.Range, true, 3, 2, 0.15, 0.6, true));
+        rows.Add(Row("ash", "粗灰分(%干基)", null, curDesc.AshPct, cmpDesc.AshPct, NutrientKind.Info, true, 4, 2, null, 12, false));
+        rows.Add(Row("salt", "盐(%干基)", 0.25, curDesc.SaltPct, cmpDesc.SaltPct, NutrientKind.Range, true, 3, 2, 0.15, 0.6, true));
 
-        rows.Add(Row("ca", "钙(g/天)", reqCur.CaG, d1.CaG, d2.CaG,
+        rows.Add(Row("ca", "钙(g/天)", reqCur.CaG, curDesc.CaG, cmpDesc.CaG,
             NutrientKind.AtLeast, true, 4, 1, reqCur.CaG, reqCur.CaG * 2.5, true));
-        rows.Add(Row("p", "磷(g/天)", reqCur.PG, d1.PG, d2.PG,
+        rows.Add(Row("p", "磷(g/天)", reqCur.PG, curDesc.PG, cmpDesc.PG,
             NutrientKind.AtLeast, true, 4, 1, reqCur.PG, reqCur.PG * 2.2, true));
 
-        rows.Add(Row("gain_e", "能量支持的预估增重(kg/天)", animal.DailyGain, d1.GainE, d2.GainE,
+        rows.Add(Row("gain_e", "能量支持的预估增重(kg/天)", animal.DailyGain, curDesc.GainE, cmpDesc.GainE,
             NutrientKind.AtLeast, false, 1, 3, animal.DailyGain, null, true));
-        rows.Add(Row("gain_mp", "代谢蛋白支持的预估增重(kg/天)", animal.DailyGain, d1.GainMp, d2.GainMp,
+        rows.Add(Row("gain_mp", "代谢蛋白支持的预估增重(kg/天)", animal.DailyGain, curDesc.GainMp, cmpDesc.GainMp,
             NutrientKind.AtLeast, false, 1, 3, animal.DailyGain, null, true));
 
-        rows.Add(Row("na", "钠(%干基)", 0.08, d1.NaPct, d2.NaPct, NutrientKind.AtLeast, true, 3, 3, 0.06, 0.4, true));
-        rows.Add(Row("cl", "氯(%干基)", 0.12, d1.ClPct, d2.ClPct, NutrientKind.AtLeast, true, 3, 3, 0.08, 0.8, true));
-        rows.Add(Row("s", "硫(%干基)", 0.15, d1.SPct, d2.SPct, NutrientKind.Range, true, 3, 3, 0.12, 0.35, true));
-        rows.Add(Row("k", "钾(%干基)", 0.6, d1.KPct, d2.KPct, NutrientKind.AtLeast, true, 3, 2, 0.55, 2.5, true));
-        rows.Add(Row("mg", "镁(%干基)", 0.10, d1.MgPct, d2.MgPct, NutrientKind.AtLeast, true, 3, 3, 0.10, 0.4, true));
-        rows.Add(Row("dcad", "DCAD(meq/100g)", null, d1.Dcad, d2.Dcad, NutrientKind.Info, true, 3, 1, null, null, false));
+        rows.Add(Row("na", "钠(%干基)", 0.08, curDesc.NaPct, cmpDesc.NaPct, NutrientKind.AtLeast, true, 3, 3, 0.06, 0.4, true));
+        rows.Add(Row("cl", "氯(%干基)", 0.12, curDesc.ClPct, cmpDesc.ClPct, NutrientKind.AtLeast, true, 3, 3, 0.08, 0.8, true));
+        rows.Add(Row("s", "硫(%干基)", 0.15, curDesc.SPct, cmpDesc.SPct, NutrientKind.Range, true, 3, 3, 0.12, 0.35, true));
+        rows.Add(Row("k", "钾(%干基)", 0.6, curDesc.KPct, cmpDesc.KPct, NutrientKind.AtLeast, true, 3, 2, 0.55, 2.5, true));
+        rows.Add(Row("mg", "镁(%干基)", 0.10, curDesc.MgPct, cmpDesc.MgPct, NutrientKind.AtLeast, true, 3, 3, 0.10, 0.4, true));
+        rows.Add(Row("dcad", "DCAD(meq/100g)", null, curDesc.Dcad, cmpDesc.Dcad, NutrientKind.Info, true, 3, 1, null, null, false));
 
-        rows.Add(Row("lys", "代谢赖氨酸(g/天)", reqCur.LysG, d1.Lys, d2.Lys, NutrientKind.AtLeast, false, 2, 1, reqCur.LysG, null, true));
-        rows.Add(Row("met", "代谢蛋氨酸(g/天)", reqCur.MetG, d1.Met, d2.Met, NutrientKind.AtLeast, false, 2, 1, reqCur.MetG, null, true));
-        rows.Add(Row("his", "代谢组氨酸(g/天)", reqCur.HisG, d1.His, d2.His, NutrientKind.AtLeast, false, 2, 1, reqCur.HisG, null, true));
+        rows.Add(Row("lys", "代谢赖氨酸(g/天)", reqCur.LysG, curDesc.Lys, cmpDesc.Lys, NutrientKind.AtLeast, false, 2, 1, reqCur.LysG, null, true));
+        rows.Add(Row("met", "代谢蛋氨酸(g/天)", reqCur.MetG, curDesc.Met, cmpDesc.Met, NutrientKind.AtLeast, false, 2, 1, reqCur.MetG, null, true));
+        rows.Add(Row("his", "代谢组氨酸(g/天)", reqCur.HisG, curDesc.His, cmpDesc.His, NutrientKind.AtLeast, false, 2, 1, reqCur.HisG, null, true));
 
-        rows.Add(Row("co", "钴(mg/kg)", 0.15, d1.Co, d2.Co, NutrientKind.AtLeast, true, 2, 3, 0.15, null, true));
-        rows.Add(Row("cu", "铜(mg/kg)", 10, d1.Cu, d2.Cu, NutrientKind.AtLeast, true, 2, 2, 10, 25, true));
-        rows.Add(Row("fe", "铁(mg/kg)", 50, d1.Fe, d2.Fe, NutrientKind.AtLeast, true, 2, 1, 50, null, true));
-        rows.Add(Row("zn", "锌(mg/kg)", 30, d1.Zn, d2.Zn, NutrientKind.AtLeast, true, 2, 1, 30, null, true));
-        rows.Add(Row("mn", "锰(mg/kg)", 40, d1.Mn, d2.Mn, NutrientKind.AtLeast, true, 2, 1, 40, null, true));
-        rows.Add(Row("i", "碘(mg/kg)", 0.5, d1.Iodine, d2.Iodine, NutrientKind.AtLeast, true, 2, 3, 0.5, null, true));
-        rows.Add(Row("se", "硒(mg/kg)", 0.1, d1.Se, d2.Se, NutrientKind.Range, true, 2, 3, 0.1, 0.3, true));
+        rows.Add(Row("co", "钴(mg/kg)", 0.15, curDesc.Co, cmpDesc.Co, NutrientKind.AtLeast, true, 2, 3, 0.15, null, true));
+        rows.Add(Row("cu", "铜(mg/kg)", 10, curDesc.Cu, cmpDesc.Cu, NutrientKind.AtLeast, true, 2, 2, 10, 25, true));
+        rows.Add(Row("fe", "铁(mg/kg)", 50, curDesc.Fe, cmpDesc.Fe, NutrientKind.AtLeast, true, 2, 1, 50, null, true));
+        rows.Add(Row("zn", "锌(mg/kg)", 30, curDesc.Zn, cmpDesc.Zn, NutrientKind.AtLeast, true, 2, 1, 30, null, true));
+        rows.Add(Row("mn", "锰(mg/kg)", 40, curDesc.Mn, cmpDesc.Mn, NutrientKind.AtLeast, true, 2, 1, 40, null, true));
+        rows.Add(Row("i", "碘(mg/kg)", 0.5, curDesc.Iodine, cmpDesc.Iodine, NutrientKind.AtLeast, true, 2, 3, 0.5, null, true));
+        rows.Add(Row("se", "硒(mg/kg)", 0.1, curDesc.Se, cmpDesc.Se, NutrientKind.Range, true, 2, 3, 0.1, 0.3, true));
 
-        rows.Add(Row("vita", "维生素A(KIU)", 2.2 * reqCur.PredictedDmiKg, d1.VitA, d2.VitA,
+        rows.Add(Row("vita", "维生素A(KIU)", 2.2 * reqCur.PredictedDmiKg, curDesc.VitA, cmpDesc.VitA,
             NutrientKind.AtLeast, true, 2, 2, 2.2 * reqCur.PredictedDmiKg, null, true));
-        rows.Add(Row("vitd", "维生素D(KIU)", 0.275 * reqCur.PredictedDmiKg, d1.VitD, d2.VitD,
+        rows.Add(Row("vitd", "维生素D(KIU)", 0.275 * reqCur.PredictedDmiKg, curDesc.VitD, cmpDesc.VitD,
             NutrientKind.AtLeast, true, 2, 2, 0.275 * reqCur.PredictedDmiKg, null, true));
-        rows.Add(Row("vite", "维生素E(IU)", 25 * reqCur.PredictedDmiKg, d1.VitE, d2.VitE,
+        rows.Add(Row("vite", "维生素E(IU)", 25 * reqCur.PredictedDmiKg, curDesc.VitE, cmpDesc.VitE,
             NutrientKind.AtLeast, true, 2, 0, 25 * reqCur.PredictedDmiKg, null, true));
-        rows.Add(Row("vitb1", "维生素B1(mg)", null, d1.VitB1, d2.VitB1, NutrientKind.Info, true, 2, 1, null, null, false));
-        rows.Add(Row("biotin", "生物素(mg)", null, d1.Biotin, d2.Biotin, NutrientKind.Info, true, 2, 2, null, null, false));
-        rows.Add(Row("monensin", "瘤胃素(mg)", null, d1.Monensin, d2.Monensin, NutrientKind.Info, true, 2, 0, null, 400, false));
+        rows.Add(Row("vitb1", "维生素B1(mg)", null, curDesc.VitB1, cmpDesc.VitB1, NutrientKind.Info, true, 2, 1, null, null, false));
+        rows.Add(Row("biotin", "生物素(mg)", null, curDesc.Biotin, cmpDesc.Biotin, NutrientKind.Info, true, 2, 2, null, null, false));
+        rows.Add(Row("monensin", "瘤胃素(mg)", null, curDesc.Monensin, cmpDesc.Monensin, NutrientKind.Info, true, 2, 0, null, 400, false));
 
         return rows;
     }
@@ -504,7 +503,7 @@ public static class NutritionEngine
     /// Formats a value with two decimals.
     private static string Pct(double v) => Num.N(v, 2);
 
-    public static IReadOnlyList<PremixNutrientRow> EvaluatePremix(IReadOnlyList<(IngredientProfile Tpl, double AsFed)> parts)
+    public static IReadOnlyList<PremixNutrientRow> EvaluatePremix(IReadOnlyList<(IngredientProfile Profile, double Percent)> parts)
     {
         var b = MixMath.Blend(parts);
 
@@ -642,7 +641,7 @@ public static class NutritionEngine
         var protein = ProteinSupply(sum);
 
         // Gains the formula supports by energy and by metabolizable protein.
-        double energyAllowableGain = 0;
+        double availableNeg = 0;
         // NEg available is the DM left after covering maintenance NEm, times the NEg
         // concentration. Example: NEm 6 at 1.8 Mcal/kg needs 3.33 kg, so 9 kg DM at 1.2 Mcal/kg
         // leaves 6.8 Mcal.
@@ -652,10 +651,10 @@ public static class NutritionEngine
             var dmForMaintenance = req.NemMaintMcal / Math.Max(0.2, nem);
             if (dm > dmForMaintenance)
             {
-                energyAllowableGain = (dm - dmForMaintenance) * (sum.Neg / dm);
+                availableNeg = (dm - dmForMaintenance) * (sum.Neg / dm);
             }
         }
-        var energyGain = EnergyAllowableGain(animal, energyAllowableGain);
+        var energyGain = EnergyAllowableGain(animal, availableNeg);
         var proteinGain = ProteinAllowableGain(animal, protein.TotalMp);
         var predictedGain = Math.Min(energyGain, proteinGain);
         // Predicted gain is doubled to convert kg to jin. Gains under 0.05 kg give 0.
@@ -738,11 +737,11 @@ public static class NutritionEngine
     public static double Ceti(double currentTemp, double humidityPercent, double lowestNightTemp)
     {
         // 75% daytime / 25% nighttime when night is below daytime.
-        var thi = lowestNightTemp < currentTemp
+        var weightedTemp = lowestNightTemp < currentTemp
             ? 0.75 * currentTemp + 0.25 * lowestNightTemp
             : currentTemp;
         var rh = Math.Clamp(humidityPercent, 0, 100);
-        return 27.88 - 0.456 * thi + 0.010754 * thi * thi - 0.4905 * rh + 0.00088 * rh * rh + 0.019876 * thi * rh;
+        return 27.88 - 0.456 * weightedTemp + 0.010754 * weightedTemp * weightedTemp - 0.4905 * rh + 0.00088 * rh * rh + 0.019876 * weightedTemp * rh;
     }
 
     /// <summary>DCAD in meq/100 g from Na, K, Cl and S percentages.</summary>

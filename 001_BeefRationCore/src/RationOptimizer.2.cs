@@ -115,11 +115,11 @@ public static class RationOptimizer
             {
                 int a = rng.Next(size), b = rng.Next(size), c = rng.Next(size);
                 var candidate = new double[n];
-                var sure = rng.Next(n);
+                var forced = rng.Next(n);
                 // This is differential evolution with scale 0.65 and crossover 0.9. The index
-                // `sure` forces at least one component to come from the mutant, so a candidate is
+                // `forced` makes at least one component come from the mutant, so a candidate is
                 // never a plain copy of pop[i].
-                for (var k = 0; k < n; k++) candidate[k] = rng.NextDouble() < 0.9 || k == sure ? Math.Clamp(pop[a][k] + 0.65 * (pop[b][k] - pop[c][k]), lb[k], ub[k]) : pop[i][k];
+                for (var k = 0; k < n; k++) candidate[k] = rng.NextDouble() < 0.9 || k == forced ? Math.Clamp(pop[a][k] + 0.65 * (pop[b][k] - pop[c][k]), lb[k], ub[k]) : pop[i][k];
                 var cv = Fitness(candidate);
                 // Using <= lets equal-cost candidates replace the incumbent, so the population can
                 // drift across flat regions.
@@ -427,7 +427,7 @@ public static class RationOptimizer
         // The program is solved in shifted variables y = x − lb, so each right-hand side drops by
         // row·lb. For example, a row coefficient of 0.9 with lb 2 and rhs 10 becomes rhs 8.2. The
         // result is shifted back by adding lb below.
-        var baseValue = new double[rows.Count];
+        var shiftedRhs = new double[rows.Count];
         var matrix = new double[rows.Count, n];
         for (var r = 0; r < rows.Count; r++)
         {
@@ -437,9 +437,9 @@ public static class RationOptimizer
                 matrix[r, c] = rows[r][c];
                 value -= rows[r][c] * lb[c];
             }
-            baseValue[r] = value;
+            shiftedRhs[r] = value;
         }
-        var result = LinearProgram.Minimize(units.Select(u => u.Price).ToArray(), matrix, baseValue, sense.ToArray());
+        var result = LinearProgram.Minimize(units.Select(u => u.Price).ToArray(), matrix, shiftedRhs, sense.ToArray());
         if (!result.Feasible) return result;
         var x = new double[n];
         // The solver returns y, so lb is added back. The clamp keeps x inside [lb, ub] despite
@@ -515,8 +515,8 @@ public static class RationOptimizer
                 start[i] += step;
                 // Searches start from the shifted point and are clamped to the new bounds. The
                 // short searches (16 generations, population 12) only refine locally.
-                var seed = Search(animal, changed, limits, start, 16, 12);
-                var value = MoneyChange(baseCost, basePenalty, CostOf(changed, seed), Penalty(animal, changed, limits, seed), step);
+                var refined = Search(animal, changed, limits, start, 16, 12);
+                var value = MoneyChange(baseCost, basePenalty, CostOf(changed, refined), Penalty(animal, changed, limits, refined), step);
                 if (double.IsNaN(value)) continue;
                 opportunity[i] = value;
                 break;
@@ -543,8 +543,8 @@ public static class RationOptimizer
                 Max = max,
                 RelaxOrder = l.RelaxOrder
             } : l).ToList();
-            var seed = Search(animal, ingredients, changed, x, 16, 12);
-            var value = MoneyChange(baseCost, basePenalty, CostOf(ingredients, seed), Penalty(animal, ingredients, changed, seed), delta);
+            var refined = Search(animal, ingredients, changed, x, 16, 12);
+            var value = MoneyChange(baseCost, basePenalty, CostOf(ingredients, refined), Penalty(animal, ingredients, changed, refined), delta);
             if (!double.IsNaN(value)) shadow[limit.Key] = value;
         }
         return (opportunity, shadow);
@@ -732,7 +732,7 @@ public static class RationOptimizer
     private static double[] Project(double[] value, double[] lb, double[] ub)
     {
         var next = new double[value.Length];
-        for (var i = 0; i < value.Length; i++) next[i] = Math.Clamp(i < value.Length ? value[i] : 0, lb[i], ub[i]);
+        for (var i = 0; i < value.Length; i++) next[i] = Math.Clamp(value[i], lb[i], ub[i]);
         return next;
     }
 

@@ -5,7 +5,7 @@ namespace BeefRation.Core;
 /// These are const, so other assemblies compile the values in, and changing one means rebuilding
 /// them.
 /// </summary>
-public static class Nk
+public static class NutrientKeys
 {
     /// <summary>
     /// Every value is distinct and lowercase. A second member with an existing string would name
