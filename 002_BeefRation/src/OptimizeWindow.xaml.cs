@@ -510,9 +510,8 @@ public partial class OptimizeWindow : Window
     private double WideMax(int index)
     {
         var item = _ingredients[index];
-        var parts = item.Parts;
         double single = Math.Max(0.2,
-            item.Profile.SuggestMaxKg(_animal.StartWeight, parts is { Count: > 0 }));
+            item.Profile.SuggestMaxKg(_animal.StartWeight, item.Parts is { Count: > 0 }));
         double current = Math.Max(item.CurrentKg, _feeds[index].CurrentValue);
         return Math.Max(single * 8, Math.Max(current * 4, single));
     }

@@ -21,7 +21,7 @@ public partial class PremixView : UserControl, IScreen
     private readonly Stack<List<(long Id, double Kg, double BagKg)>> _redo = new();
     private bool _loading;
     private bool _dirtyShared;
-    private List<ValueTuple<long, double, double>>? _beforeEdit;
+    private List<(long Id, double Kg, double BagKg)>? _beforeEdit;
     private List<(long Id, double Kg, double BagKg, double Percent)> _baseline = [];
     private double _baselineBatch;
     private List<MixedFeedRecord> _feeds = [];

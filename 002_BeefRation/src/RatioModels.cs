@@ -33,7 +33,7 @@ public sealed class RatioRow : NotifyBase
     public double ForagePercent { get; init; }
 
     /// <summary>一袋的重量。</summary>
-    public double BagKg { get; init; } = 40;
+    public double BagKg { get; init; } = BagWeights.Standard;
 }
 
 /// <summary>配比界面上的一项营养需要。</summary>

@@ -124,12 +124,12 @@ public partial class MixRatioWindow : Window
 		// Converts dry-matter values to as-fed: 16% CP at 50% DM shows 8% as-fed.
 		double dmFraction = blend.DmPercent / 100.0;
 		var ratioEnergy = Energy.FromTdn(blend.Tdn);
-		double inp = data.Sum(r => Math.Max(0, r.Percent));
+		double percentTotal = data.Sum(r => Math.Max(0, r.Percent));
 		double roughageKg = data.Sum(r => Math.Max(0, r.Percent) * r.ForagePercent / 100);
 		double dmKg = data.Sum(r => Math.Max(0, r.Percent) * r.Dm / 100);
 		double roughageDmKg = data.Sum(r => Math.Max(0, r.Percent) * r.Dm / 100 * r.ForagePercent / 100);
-		string pct(double dm) => Num.N(dm, 2);
-		double fiberInputPct = inp > 0 ? roughageKg / inp * 100 : 0;
+		string pct(double value) => Num.N(value, 2);
+		double fiberInputPct = percentTotal > 0 ? roughageKg / percentTotal * 100 : 0;
 		double fiberDmPct = dmKg > 0 ? roughageDmKg / dmKg * 100 : 0;
 		NutrientGrid.ItemsSource = new[]
 		{
@@ -253,9 +253,8 @@ public partial class MixRatioWindow : Window
 			return true;
 		}
 
-		string loadedName = _loadedName;
 		var decision = MixSave.Persist(_session, this, _feed, lines, total,
-			_formulaId, true, "混合料", loadedName);
+			_formulaId, true, "混合料", _loadedName);
 		// Returning false leaves _dirty set, so closing still asks to confirm.
 		if (decision is MixSave.Result.Cancelled or MixSave.Result.Deferred) return false;
 		TitleText.Text = "混合饲料配比 — " + _feed.Name;
@@ -275,11 +274,11 @@ public partial class MixRatioWindow : Window
 			double kg = Num.RoundFeedKg(r.BatchKg);
 			// Fractional bags are kept: 300 kg in 25 kg bags gives 12, 310 kg gives 12.4. A zero
 			// bag weight counts as 0 bags.
-			double bag = r.BagKg <= 0 ? 0 : kg / r.BagKg;
+			double bags = r.BagKg <= 0 ? 0 : kg / r.BagKg;
 			lines.Add(new MixBatchLine
 			{
 				Order = order, Name = r.Name, Percent = r.Percent, Kg = kg,
-				BagKg = r.BagKg, Bags = bag
+				BagKg = r.BagKg, Bags = bags
 			});
 			order++;
 		}
@@ -347,18 +346,18 @@ public partial class MixRatioWindow : Window
 		var ingredients = _session.Database.GetIngredients(_session.User.Id).ToDictionary(i => i.Id);
 		_loading = true;
 		_rows.Clear();
-		foreach (var s in snaps)
-			if (ingredients.TryGetValue(s.Id, out var i))
+		foreach (var snap in snaps)
+			if (ingredients.TryGetValue(snap.Id, out var ingredient))
 				_rows.Add(new RatioRow
 				{
-					IngredientId = s.Id,
-					Name = i.Profile.Name,
-					Dm = i.Profile.DmPercent,
-					Price = i.Profile.Price,
-					ForagePercent = i.Profile.ForagePercent,
-					Profile = i.Profile,
-					BagKg = s.Bag,
-					BatchKg = s.Kg
+					IngredientId = snap.Id,
+					Name = ingredient.Profile.Name,
+					Dm = ingredient.Profile.DmPercent,
+					Price = ingredient.Profile.Price,
+					ForagePercent = ingredient.Profile.ForagePercent,
+					Profile = ingredient.Profile,
+					BagKg = snap.Bag,
+					BatchKg = snap.Kg
 				});
 		_rows.Add(new RatioRow { IsTotal = true, Name = "合计" });
 		_loading = false;
