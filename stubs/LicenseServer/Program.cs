@@ -1,5 +1,5 @@
 // Stand-in for the licence server, which can't be had. It listens on the loopback URL named in
-// 002_BeefRation/license.json and refuses every request (HTTP 403), so the program's sign-in
+// BeefRation/license.json and refuses every request (HTTP 403), so the program's sign-in
 // check stays in force and no licence is ever issued.
 using System.Text.Json;
 
